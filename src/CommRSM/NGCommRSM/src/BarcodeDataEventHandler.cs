@@ -1,0 +1,5 @@
+namespace NGCommRSM
+{
+  public delegate void BarcodeDataEventHandler(object sender, BarcodeDataArgs e);
+  
+}

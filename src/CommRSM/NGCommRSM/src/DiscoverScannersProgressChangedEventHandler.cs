@@ -1,0 +1,4 @@
+namespace NGCommRSM
+{
+  public delegate void DiscoverScannersProgressChangedEventHandler(object sender, DiscoverScannersProgressChangedEventArgs e);
+}

@@ -1,0 +1,8 @@
+namespace NGCommRSM
+{
+  public interface IScannerQuery
+  {
+    IScanner Scanner { get; }
+    string Query { get; }    
+  }
+}

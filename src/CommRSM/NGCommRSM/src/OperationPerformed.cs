@@ -1,0 +1,11 @@
+namespace NGCommRSM
+{
+  public enum OperationPerformed
+  {
+    non     = 0,
+    config  = 1,
+    firmware= 2,
+    asset_info=3,
+    comb    = 4
+  }
+}

@@ -1,0 +1,5 @@
+namespace NGCommRSM
+{
+  // defines delegate for UpdateFirmwareProgressChanged event
+  public delegate void UpdateFirmwareProgressChangedEventHandler(object sender, UpdateFirmwareProgressChangedEventArgs e);
+}
