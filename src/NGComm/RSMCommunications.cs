@@ -471,15 +471,15 @@ namespace NGCommRSM
                             processArgs.SetScanners(scanners);
 
                             // prepare to call the gui
-                            if (Instance().DeviceArrival != null)
+                            if (Instance().ScannerFound != null)
                             {
                                 // invoke the component interface client-registered arrival event handler
-                                Instance().DeviceArrival.Invoke(Instance(), processArgs);
+                                Instance().ScannerFound.Invoke(Instance(), processArgs);
                             }
                         }
                     }
                 }
-                else if (processArgs.Status == DiscoveryStatusValues.DeviceRemoved)
+                else if (processArgs.Status == DiscoveryStatusValues.DeviceLost)
                 {
                     // initializations
                     Scanner dummyScanner = (Scanner)processArgs.Scanners[0];
@@ -507,10 +507,10 @@ namespace NGCommRSM
                             Instance().Log(StringResource.MESSAGE_TYPE_DEBUG, string.Format("Lost scanners : {0}", processArgs.ToString()));
 
                             // prepare to call the gui (lost scanners version)
-                            if (Instance().DeviceRemoval != null)
+                            if (Instance().ScannerLost != null)
                             {
                                 // invoke the component interface client-registered removal event handler
-                                Instance().DeviceRemoval.Invoke(Instance(), processArgs);                                
+                                Instance().ScannerLost.Invoke(Instance(), processArgs);                                
                             }
                         }
                     }
@@ -682,10 +682,10 @@ namespace NGCommRSM
                     // prepare to call the gui
                     if (processArgs.Scanner != null)
                     {
-                        if (Instance().BarcodeDataArrival != null)
+                        if (Instance().BarcodeDataEvent != null)
                         {
                             // invoke the component interface client-registered triggered event handler
-                            Instance().BarcodeDataArrival.Invoke(Instance(), processArgs);
+                            Instance().BarcodeDataEvent.Invoke(Instance(), processArgs);
                         }
                     }
                 }
@@ -733,9 +733,9 @@ namespace NGCommRSM
                                                                                 fwup.CallState.Cancelled,
                                                                                 fwup.CallState.UserState);
 
-                    if (Instance().FirmwareUpdateCompleted != null)
+                    if (Instance().UpdateFirmwareCompleted != null)
                     {
-                        Instance().FirmwareUpdateCompleted(Instance(), args);
+                        Instance().UpdateFirmwareCompleted(Instance(), args);
                     }
 
                     fwup.State = FirmwareUpdateStateValues.Aborted;
@@ -786,9 +786,9 @@ namespace NGCommRSM
                                                                                                         fwup.CallState.UserState,
                                                                                                         response);
 
-                    if (Instance().FirmwareUpdateProgressChanged != null)
+                    if (Instance().UpdateFirmwareProgressChanged != null)
                     {
-                        Instance().FirmwareUpdateProgressChanged(Instance(), progressArgs);
+                        Instance().UpdateFirmwareProgressChanged(Instance(), progressArgs);
                     }
 
                     if (fwup.State == FirmwareUpdateStateValues.DownloadEnded)
@@ -834,9 +834,9 @@ namespace NGCommRSM
                     FirmwareUpdateStateCollection.Instance().RemoveValue(fwup.Scanner.Key);
 
                     // time to quit the firmware update procedure
-                    if (Instance().FirmwareUpdateCompleted != null)
+                    if (Instance().UpdateFirmwareCompleted != null)
                     {
-                        Instance().FirmwareUpdateCompleted(Instance(), args);
+                        Instance().UpdateFirmwareCompleted(Instance(), args);
                     }                    
                 }
             } // end of while
@@ -1097,6 +1097,36 @@ namespace NGCommRSM
             Count = (int)(end - start) + 1;
 
             return Count;
+        }
+
+        /// <summary>
+        /// given an Ip address followed by the number of fixed (network) bits, as A.B.C.D/bits, compute the range
+        /// of host addresses of that network
+        /// </summary>
+        /// <param name="ipAddressSlashFixedMaskBits"></param>
+        /// <param name="startIpAddress">first host address</param>
+        /// <param name="endIpAddress">last host address</param>
+        internal static void FindIpAddressRange(string ipAddressSlashFixedMaskBits, out IPAddress startIpAddress,
+                                                    out IPAddress endIpAddress)
+        {
+            string[] parts = ipAddressSlashFixedMaskBits.Split('/');
+            byte[] Abytes = IPAddress.Parse(parts[0].Trim()).GetAddressBytes();
+            int fixedBits = Int32.Parse(parts[1].Trim());
+
+            uint address = ((uint)Abytes[0] << 24) | ((uint)Abytes[1] << 16) | ((uint)Abytes[2] << 8) | Abytes[3];
+            uint mask = (fixedBits == 0) ? 0 : uint.MaxValue << (32 - fixedBits);
+            uint start = address & mask;
+            uint end = start | ~mask;
+
+            // the network and broadcast addresses are no host addresses, but in a network of two or one
+            if (end - start > 1)
+            {
+                start++;
+                end--;
+            }
+
+            startIpAddress = new IPAddress(new byte[] { (byte)(start >> 24), (byte)(start >> 16), (byte)(start >> 8), (byte)start });
+            endIpAddress = new IPAddress(new byte[] { (byte)(end >> 24), (byte)(end >> 16), (byte)(end >> 8), (byte)end });
         }
 
         /// <summary>

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Diagnostics;
-using SSAPILib;
 
 namespace NGCommRSM
 {
@@ -143,12 +142,12 @@ namespace NGCommRSM
                 
             }
             
-            if ( fireEvents && instance.GetAttributeIdentitiesAsyncCompleted != null)
+            if ( fireEvents && instance.GetAttributeIdentitiesCompleted != null)
             {
                 System.ComponentModel.AsyncCompletedEventArgs completedArgs = new
                     System.ComponentModel.AsyncCompletedEventArgs(canceledError, callState.Cancelled,
                         callState.UserState);
-                instance.GetAttributeIdentitiesAsyncCompleted(instance, completedArgs);
+                instance.GetAttributeIdentitiesCompleted(instance, completedArgs);
             }
 
         }
@@ -312,12 +311,12 @@ namespace NGCommRSM
                 }
             }
 
-            if (fireCallbackFunction && instance.GetConfigurationsAsyncCompleted != null)
+            if (fireCallbackFunction && instance.GetConfigurationsCompleted != null)
             {
                 System.ComponentModel.AsyncCompletedEventArgs completedArgs = new
                     System.ComponentModel.AsyncCompletedEventArgs(canceledError, callState.Cancelled,
                         callState.UserState);
-                instance.GetConfigurationsAsyncCompleted(instance, completedArgs);
+                instance.GetConfigurationsCompleted(instance, completedArgs);
             }
         }
 
@@ -461,14 +460,14 @@ namespace NGCommRSM
                     callState.UserState);
             if (store)
             {
-                if (instance.StoreAttributesAsyncCompleted != null)
+                if (instance.StoreAttributesCompleted != null)
                 {
-                    instance.StoreAttributesAsyncCompleted(instance, completedArgs);
+                    instance.StoreAttributesCompleted(instance, completedArgs);
                 }
             }
-            else if (instance.SetAttributesAsyncCompleted != null)
+            else if (instance.SetAttributesCompleted != null)
             {
-                instance.SetAttributesAsyncCompleted(instance, completedArgs);
+                instance.SetAttributesCompleted(instance, completedArgs);
             }
         }
 
@@ -699,14 +698,14 @@ namespace NGCommRSM
             System.ComponentModel.AsyncCompletedEventArgs completedArgs = new System.ComponentModel.AsyncCompletedEventArgs(canceledError, callState.Cancelled, callState.UserState);
             if (store)
             {
-                if (instance.StoreAttributesAsyncCompleted != null)
+                if (instance.StoreAttributesCompleted != null)
                 {
-                    instance.StoreAttributesAsyncCompleted(instance, completedArgs);
+                    instance.StoreAttributesCompleted(instance, completedArgs);
                 }
             }
-            else if (instance.SetAttributesAsyncCompleted != null)
+            else if (instance.SetAttributesCompleted != null)
             {
-                instance.SetAttributesAsyncCompleted(instance, completedArgs);
+                instance.SetAttributesCompleted(instance, completedArgs);
             }
 
             // log scanner error
@@ -836,9 +835,9 @@ namespace NGCommRSM
             {
                 instance.Log(string.Format("UpdateFirmware to scanner S/N:{0} failed. error: {1} ", scanner.SerialNumber, error.Message));
                 System.ComponentModel.AsyncCompletedEventArgs completedArgs = new System.ComponentModel.AsyncCompletedEventArgs(error, callState.Cancelled, callState.UserState);
-                if (instance.UpdateFirmwareAsyncCompleted != null)
+                if (instance.UpdateFirmwareCompleted != null)
                 {
-                    instance.UpdateFirmwareAsyncCompleted(instance, completedArgs);
+                    instance.UpdateFirmwareCompleted(instance, completedArgs);
                 }
                 FirmwareUpdateStateCollection.Instance().RemoveValue(scanner.Key); 
                 
@@ -950,12 +949,12 @@ namespace NGCommRSM
                     instance.ActivateNewFirmwareProgressChanged(instance, eventArgs);
                 }
             }
-            if (instance.ActivateNewFirmwareAsyncCompleted != null)
+            if (instance.ActivateNewFirmwareCompleted != null)
             {
                 System.ComponentModel.AsyncCompletedEventArgs completedArgs = new
                     System.ComponentModel.AsyncCompletedEventArgs(canceledError, callState.Cancelled,
                         callState.UserState);
-                instance.ActivateNewFirmwareAsyncCompleted(instance, completedArgs);
+                instance.ActivateNewFirmwareCompleted(instance, completedArgs);
             }
         }
         #endregion

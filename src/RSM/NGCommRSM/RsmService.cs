@@ -106,6 +106,198 @@ namespace NGCommRSM
         }
 
         /// <summary>
+        /// Method to execute a command on a local scanner found by its id
+        /// </summary>
+        /// <param name="scanner">Scanner object</param>
+        /// <param name="opcode">Operation Code</param>
+        /// <param name="inXmlTemplate">In arg xml template, {0} the scanner id</param>
+        /// <param name="args">Further values of the template</param>
+        /// <returns>ScannerResponse with the attrib_list of the response, if any</returns>
+        private ScannerResponse ExecLocalScannerCommand(IScanner scanner, int opcode, string inXmlTemplate, params object[] args)
+        {
+            ScannerResponse scannerResponse = new ScannerResponse(scanner);
+
+            int scannerId;
+            if (!scannerIdCollection.GetScannerId(scanner, out scannerId))
+            {
+                scannerResponse.SetStatus(ResponseStatusValues.ScannerUnreachable);
+            }
+            else
+            {
+                object[] templateArgs = new object[args.Length + 1];
+                templateArgs[0] = scannerId;
+                args.CopyTo(templateArgs, 1);
+                string inXml = string.Format(inXmlTemplate, templateArgs);
+                string outXml;
+                int status;
+
+                this.InvokeCoreScannerExecCommand(opcode, ref inXml, out outXml, out status, true);
+
+                IScanner tempScanner = null;
+                scannerResponse.SetStatus(this.TranslateCoreScannerStatus(status, ref tempScanner));
+                scannerResponse.SetResponse(ExtractXmlDataContent(outXml, TAG_NAME_ATTRIBUTE_LIST, false));
+            }
+
+            return scannerResponse;
+        }
+
+        /// <summary>
+        /// Method to get the values of the attributes queried from a local scanner
+        /// </summary>
+        internal ScannerResponse GetLocalScannerAttributes(IScannerQuery query)
+        {
+            return ExecLocalScannerCommand(query.Scanner, OP_RSM_ATTR_GET, GET_ATTRIB_INARG_TEMPL, query.Query);
+        }
+
+        /// <summary>
+        /// Method to get the ids of all attributes of a local scanner
+        /// </summary>
+        internal ScannerResponse GetLocalScannerAllAttributes(IScannerQuery query)
+        {
+            return ExecLocalScannerCommand(query.Scanner, OP_RSM_ALL_ATTR_GET, NO_CMDARG_TEMPL);
+        }
+
+        /// <summary>
+        /// Method to set, or with persist to store, attribute values in a local scanner
+        /// </summary>
+        internal ScannerResponse SetLocalScannerAttributes(IScannerAttributeValues attributeValues, bool persist)
+        {
+            return ExecLocalScannerCommand(attributeValues.Scanner, persist ? OP_RSM_ATTR_STORE : OP_RSM_ATTR_SET,
+                SET_ATTRIB_INARG_TEMPL, attributeValues.AttributeValues);
+        }
+
+        /// <summary>
+        /// Method to reboot a local scanner
+        /// </summary>
+        internal ScannerResponse RebootLocalScanner(IScanner scanner)
+        {
+            return ExecLocalScannerCommand(scanner, OP_REBOOT_SCANNER, REBOOT_SCANNER_INARG_TEMPL);
+        }
+
+        /// <summary>
+        /// Method to reboot every scanner attached to this host
+        /// </summary>
+        /// <returns>True when all were rebooted</returns>
+        internal bool RebootAllLocalScanners()
+        {
+            short numScanners;
+            int[] scannerIDList = new int[MAX_NUM_DEVICES];
+            string outXml;
+            int status;
+
+            this.InvokeCoreScannerGetScanners(out numScanners, scannerIDList, out outXml, out status);
+            bool rebooted = (status == 0);
+            for (int i = 0; i < numScanners; i++)
+            {
+                string inXml = string.Format(REBOOT_SCANNER_INARG_TEMPL, scannerIDList[i]);
+                this.InvokeCoreScannerExecCommand(OP_REBOOT_SCANNER, ref inXml, out outXml, out status, true);
+                rebooted &= (status == 0);
+            }
+            return rebooted;
+        }
+
+        /// <summary>
+        /// Method to restore the defaults of the given type in a local scanner
+        /// </summary>
+        internal ScannerResponse SetScannerDefaultsLocalScanner(IScanner scanner, int defaultsType)
+        {
+            return ExecLocalScannerCommand(scanner, OP_RSM_ATTR_SET, SET_TO_DEFAULTS_SCANNER_INARG_TEMPL, defaultsType);
+        }
+
+        /// <summary>
+        /// Method to sound the beeper or light the LED of a local scanner
+        /// </summary>
+        internal ScannerResponse ControlBeeperLedInLocalScanner(IScanner scanner, int code)
+        {
+            return ExecLocalScannerCommand(scanner, OP_RSM_ATTR_SET, BEEPER_LED_INARG_TEMPL, code);
+        }
+
+        /// <summary>
+        /// Method to send a list of beeper and LED codes to a local scanner, with a delay between them
+        /// </summary>
+        /// <returns>Response of the last code</returns>
+        internal ScannerResponse ControlBeeperLedInLocalScanner(IScanner scanner, List<int> codeList, TimeSpan delay)
+        {
+            ScannerResponse scannerResponse = new ScannerResponse(scanner);
+            for (int i = 0; i < codeList.Count; i++)
+            {
+                if (i > 0)
+                {
+                    Thread.Sleep(delay);
+                }
+                scannerResponse = ControlBeeperLedInLocalScanner(scanner, codeList[i]);
+            }
+            return scannerResponse;
+        }
+
+        /// <summary>
+        /// Method to set or store attribute groups in a local scanner, raising a progress event for each group
+        /// </summary>
+        /// <param name="callState">Call state holding the scanner attribute values</param>
+        /// <param name="attrGroups">attrib_lists to send one after the other</param>
+        /// <param name="store">True to store the attributes</param>
+        /// <exception cref="System.Exception"/>
+        internal void ConfigureLocalScanner(AsyncCallState callState, List<string> attrGroups, bool store)
+        {
+            IScannerAttributeValues scannerAttributes = callState.ScannerAttributeValues[0];
+            int totalAttrGroups = attrGroups.Count;
+            int sentAttrGroups = 0;
+
+            foreach (string groupContent in attrGroups)
+            {
+                if (callState.Cancelled)
+                {
+                    throw new Exception(METHOD_CANCELLED);
+                }
+
+                Log(3, (store ? STORE_ATTRIBUTES : SET_ATTRIBUTES) + " to " + scannerAttributes.Scanner.SerialNumber + "\r\n" + groupContent);
+                ScannerResponse scannerResponse = ExecLocalScannerCommand(scannerAttributes.Scanner,
+                    store ? OP_RSM_ATTR_STORE : OP_RSM_ATTR_SET, SET_ATTRIB_INARG_TEMPL, groupContent);
+                if (scannerResponse.Status != ResponseStatusValues.Success)
+                {
+                    Exception sException = new Exception(METHOD_FAILURE);
+                    sException.Data.Add(ERROR_STATUS_CODE, scannerResponse.Status);
+                    throw sException;
+                }
+
+                sentAttrGroups++;
+                RsmProgressChangedEventArgs eventArgs = new RsmProgressChangedEventArgs(sentAttrGroups * 100 / totalAttrGroups,
+                    callState.UserState, scannerResponse);
+                if (store)
+                {
+                    if (StoreAttributesProgressChanged != null)
+                    {
+                        StoreAttributesProgressChanged(this, eventArgs);
+                    }
+                }
+                else if (SetAttributesProgressChanged != null)
+                {
+                    SetAttributesProgressChanged(this, eventArgs);
+                }
+
+                Thread.Sleep(scannerAttributes.GroupDelay);
+            }
+        }
+
+        /// <summary>
+        /// Method to switch the host mode of a local scanner, by the id it has
+        /// </summary>
+        /// <param name="scanner">Scanner object</param>
+        /// <param name="hostMode">Scanner mode string, such as SNAPI</param>
+        /// <returns>True or false for success or failure</returns>
+        internal bool SwitchHostMode(IScanner scanner, string hostMode)
+        {
+            string inXml = string.Format("<inArgs><scannerID>{0}</scannerID><cmdArgs><arg-string>{1}</arg-string>" +
+                "<arg-bool>TRUE</arg-bool><arg-bool>FALSE</arg-bool></cmdArgs></inArgs>", scanner.Id, modeSynapseMap[hostMode]);
+            string outXml;
+            int status;
+
+            this.InvokeCoreScannerExecCommand(6200, ref inXml, out outXml, out status, true);
+
+            return (status == 0);
+        }
+
+        /// <summary>
         /// Method to invoke coreScanner exec command
         /// </summary>
         /// <param name="opcode">Operation Code</param>
@@ -282,9 +474,9 @@ namespace NGCommRSM
                                     {
                                         switchingInProgressDictionary.Remove(scanner.Id);
                                     }
-                                    this.discoveryEventQueue.Enqueue(discoveryArg);
+                                    discoveryEventQueue.Enqueue(discoveryArg);
                                     Log(4, string.Format("Enqued DiscoveryArg for scanner model:{0}, serial:{1}", discoveryArg.Scanners[0].Model, discoveryArg.Scanners[0].SerialNumber));
-                                    this.discoveryEventNotifier.Set();
+                                    discoveryEventNotifier.Set();
                                     Thread.Sleep(100);
                                     continue;
                                 }
@@ -311,9 +503,9 @@ namespace NGCommRSM
                                         if (scanner.BluetoothState > 0)
                                         {
                                             switchingInProgressDictionary.Remove(scanner.Id);
-                                            this.discoveryEventQueue.Enqueue(discoveryArg);
+                                            discoveryEventQueue.Enqueue(discoveryArg);
                                             Log(4, string.Format("Enqued DiscoveryArg for scanner model:{0}, serial:{1}", discoveryArg.Scanners[0].Model, discoveryArg.Scanners[0].SerialNumber));
-                                            this.discoveryEventNotifier.Set();
+                                            discoveryEventNotifier.Set();
                                             Thread.Sleep(100);
                                             continue;
                                         }
@@ -348,9 +540,9 @@ namespace NGCommRSM
                                         if (scanner.BluetoothState > 0 && scanner.SerialNumber != string.Empty && scanner.Model != string.Empty)
                                         {
                                             switchingInProgressDictionary.Remove(scanner.Id);
-                                            this.discoveryEventQueue.Enqueue(discoveryArg);
+                                            discoveryEventQueue.Enqueue(discoveryArg);
                                             Log(4, string.Format("Enqued DiscoveryArg for scanner model:{0}, serial:{1}", discoveryArg.Scanners[0].Model, discoveryArg.Scanners[0].SerialNumber));
-                                            this.discoveryEventNotifier.Set();
+                                            discoveryEventNotifier.Set();
                                             Thread.Sleep(100);
                                             continue;
                                         }
@@ -382,9 +574,9 @@ namespace NGCommRSM
                                 }
                             }
 
-                            this.discoveryEventQueue.Enqueue(discoveryArg);
+                            discoveryEventQueue.Enqueue(discoveryArg);
                             Log(4, string.Format("Enqued DiscoveryArg for scanner model:{0}, serial:{1}", discoveryArg.Scanners[0].Model, discoveryArg.Scanners[0].SerialNumber));
-                            this.discoveryEventNotifier.Set();
+                            discoveryEventNotifier.Set();
                             Thread.Sleep(100);
                         }
                     }
@@ -415,9 +607,9 @@ namespace NGCommRSM
                 {
                     lock (barcodeDataEventQueueSync)
                     {
-                        this.barcodeDataEventQueue.Enqueue(barcodeDataEventArg);
+                        barcodeDataEventQueue.Enqueue(barcodeDataEventArg);
                         Log(4, string.Format("Enqued Barcode data for scanner model:{0}, serial:{1}", barcodeDataEventArg.Scanner.Model, barcodeDataEventArg.Scanner.SerialNumber));
-                        this.barcodeDataEventNotifier.Set();
+                        barcodeDataEventNotifier.Set();
                     }
                     Thread.Sleep(1);
                 }
@@ -456,9 +648,9 @@ namespace NGCommRSM
                     {
                         lock (barcodeDataEventQueueSync)
                         {
-                            this.barcodeDataEventQueue.Enqueue(imageDataEventEventArg);
+                            barcodeDataEventQueue.Enqueue(imageDataEventEventArg);
                             Log(4, string.Format("Enqued Image data for scanner model:{0}, serial:{1}", imageDataEventEventArg.Scanner.Model, imageDataEventEventArg.Scanner.SerialNumber));
-                            this.barcodeDataEventNotifier.Set();
+                            barcodeDataEventNotifier.Set();
                         }
                         Thread.Sleep(1);
                     }
@@ -491,8 +683,8 @@ namespace NGCommRSM
                     FirmwareUpdateState clone = (FirmwareUpdateState)fwupState.Clone();
                     lock (fwUpdateEventQueueSync)
                     {
-                        this.fwUpdateEventQueue.Add(clone);
-                        this.fwUpdateEventNotifier.Set();
+                        fwUpdateEventQueue.Add(clone);
+                        fwUpdateEventNotifier.Set();
                     }
                 }
             }
@@ -986,6 +1178,137 @@ namespace NGCommRSM
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// Method to create a scanner from the response to the attribute list of ATTRIB_LIST_INARG_TEMPL
+        /// </summary>
+        /// <param name="attributeXml">Response of coreScanner holding the scanner id and the attributes</param>
+        /// <param name="scanner">Out Scanner of this host</param>
+        /// <returns>true or false</returns>
+        internal bool CreateScannerUsingAttributeXml(ref string attributeXml, out Scanner scanner)
+        {
+            scanner = null;
+            try
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(attributeXml);
+                Dictionary<string, string> values = new Dictionary<string, string>();
+                foreach (XmlNode attributeNode in xmlDoc.SelectNodes("//" + TAG_NAME_ATTRIBUTE))
+                {
+                    values[attributeNode[TAG_NAME_ATTRID].InnerText.Trim()] = attributeNode[TAG_NAME_ATTRVAL].InnerText.Trim();
+                }
+                Func<string, string> value = id => values.ContainsKey(id) ? values[id] : string.Empty;
+
+                scanner = new Scanner(RsmCommunicationManager.LOCALHOST, values[ATTRID_SERIAL_NUM], values[ATTRID_MODEL_NUM],
+                    value(ATTRID_FIRMWARE_VER), value(ATTRID_DATE_OF_MANUFACTURE), value(ATTRID_CONFIG_NAME),
+                    value(ATTRID_DATE_OF_PROGRAMMING), value(ATTRID_RSM_VERSION).Length > 0);
+                scanner.Id = Int32.Parse(xmlDoc.SelectSingleNode("//" + TAG_NAME_SCANNERID).InnerText.Trim());
+            }
+            catch (Exception ex)
+            {
+                Log(1, ex);
+                scanner = null;
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Method to add the new scanners to the scanner collection and set their parents and children
+        /// from the device topology of all local scanners
+        /// </summary>
+        /// <param name="scanners">Scanners found</param>
+        internal void PopulateTopology(ref List<IScanner> scanners)
+        {
+            string inXml = GET_DEVICE_TOPOLOGY_INARG;
+            string outXml;
+            int status;
+
+            this.InvokeCoreScannerExecCommand(OP_GET_DEVICE_TOPOLOGY, ref inXml, out outXml, out status, true);
+            if (status != 0)
+            {
+                return;
+            }
+
+            XmlDocument topology = new XmlDocument();
+            topology.LoadXml(outXml);
+            foreach (IScanner scanner in scanners)
+            {
+                Scanner scnr = (Scanner)scanner;
+                SetTopology(topology, scnr);
+                if (!scannerCollection.Contains(scnr.Key))
+                {
+                    scannerCollection.AddScanner(scnr);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Method to set the parent and children of each scanner from its own device topology
+        /// </summary>
+        /// <param name="scanners">Scanners</param>
+        internal void PopulateTopologyEx(ref List<IScanner> scanners)
+        {
+            foreach (IScanner scanner in scanners)
+            {
+                string inXml = string.Format(GET_DEVICE_TOPOLOGY_EX_INARG, scanner.Id);
+                string outXml;
+                int status;
+
+                this.InvokeCoreScannerExecCommand(OP_GET_DEVICE_TOPOLOGY_EX, ref inXml, out outXml, out status, true);
+                if (status == 0)
+                {
+                    XmlDocument topology = new XmlDocument();
+                    topology.LoadXml(outXml);
+                    SetTopology(topology, (Scanner)scanner);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sets parent and children of the scanner from a topology of nested scanner elements:
+        /// a cordless scanner stands inside its cradle
+        /// </summary>
+        private static void SetTopology(XmlDocument topology, Scanner scanner)
+        {
+            XmlNode scannerNode = topology.SelectSingleNode(string.Format("//{0}[{1}='{2}']", TAG_NAME_SCANNER, TAG_NAME_SCANNERID, scanner.Id));
+            if (scannerNode == null)
+            {
+                return;
+            }
+            if (scannerNode.ParentNode.Name == TAG_NAME_SCANNER)
+            {
+                scanner.ParentScannerID = Int32.Parse(scannerNode.ParentNode[TAG_NAME_SCANNERID].InnerText.Trim());
+                scanner.ParentScanner = ReadTopologyNode(scannerNode.ParentNode);
+                scanner.BluetoothState = 2;
+            }
+            scanner.ChildScanners = new List<Dictionary<string, string>>();
+            foreach (XmlNode childNode in scannerNode.SelectNodes(TAG_NAME_SCANNER))
+            {
+                scanner.ChildScanners.Add(ReadTopologyNode(childNode));
+                scanner.BluetoothState = 1;
+            }
+        }
+
+        /// <summary>
+        /// Properties of a scanner element of a topology: its attributes and elements but the nested scanners
+        /// </summary>
+        private static Dictionary<string, string> ReadTopologyNode(XmlNode scannerNode)
+        {
+            Dictionary<string, string> properties = new Dictionary<string, string>();
+            foreach (XmlAttribute attribute in scannerNode.Attributes)
+            {
+                properties[attribute.Name] = attribute.Value;
+            }
+            foreach (XmlNode childNode in scannerNode.ChildNodes)
+            {
+                if (childNode.Name != TAG_NAME_SCANNER)
+                {
+                    properties[childNode.Name] = childNode.InnerText.Trim();
+                }
+            }
+            return properties;
         }
 
         /// <summary>

@@ -1,9 +1,11 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Management;
 using System.Collections.Generic;
 using System.Threading;
 using System.Xml.Serialization;
+using Microsoft.Win32;
 
 namespace NGCommRSM
 {
@@ -86,7 +88,7 @@ namespace NGCommRSM
         internal static AutoResetEvent bcDataEventNotifier = new AutoResetEvent(false);
         internal static object fwUpdateEventQueueSync = new object();
 
-        internal static bool coreScannerAutoSwitching = false;
+        internal bool coreScannerAutoSwitching = false;
         private static List<int> autoSwitchExceptionScannerIDList = new List<int>();
 
         private static bool isCoreScnrOpen = false;
@@ -98,5 +100,156 @@ namespace NGCommRSM
           2,
           9
         };
+
+        #region Logging
+
+        /// <summary>
+        /// Reads the logging level and log file path from the registry; no key, or no registry, leaves logging off
+        /// </summary>
+        private static void SetLogingParams(out int level, out StreamWriter writer, out bool enabled)
+        {
+            level = 0;
+            writer = null;
+            enabled = false;
+            try
+            {
+                if (!OperatingSystem.IsWindows())
+                {
+                    return;
+                }
+                object levelValue = Registry.GetValue(LOGING_REGISTRY_KEY, LOGING_REGISTRY_VALUE, null);
+                if (levelValue == null)
+                {
+                    return;
+                }
+                string filePath = Registry.GetValue(LOGING_REGISTRY_KEY, LOGING_REGISTRY_FILEPATH, null) as string;
+                if (string.IsNullOrEmpty(filePath))
+                {
+                    Directory.CreateDirectory(LOG_DIR);
+                    filePath = DEFAULT_LOG_FILEPATH;
+                }
+                writer = new StreamWriter(filePath, true);
+                level = Convert.ToInt32(levelValue);
+                enabled = true;
+            }
+            catch (Exception)
+            {
+                // logging stays off
+            }
+        }
+
+        internal void Log(string message)
+        {
+            Log(StringResource.MESSAGE_TYPE_ERROR, message);
+        }
+
+        internal void Log(Exception ex)
+        {
+            Log(StringResource.MESSAGE_TYPE_ERROR, ex.ToString());
+        }
+
+        internal void Log(int level, Exception ex)
+        {
+            Log(level, ex.ToString());
+        }
+
+        internal void Log(int level, FirmwareUpdateState fwupState)
+        {
+            Log(level, fwupState.ToString());
+        }
+
+        internal void Log(OPTraceLevels level, string message)
+        {
+            Log((int)level, message);
+        }
+
+        /// <summary>
+        /// Writes a line to the log file when logging is on and the level is within the logging level
+        /// </summary>
+        internal void Log(int level, string message)
+        {
+            if (logging && level <= loglevel)
+            {
+                lock (logfileWriter)
+                {
+                    logfileWriter.WriteLine("{0} [{1}] {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), level, message);
+                    logfileWriter.Flush();
+                }
+            }
+        }
+        #endregion
+
+        #region CoreScanner
+
+        /// <summary>
+        /// Opens CoreScanner for the scanner types, hands its events to their handlers and registers for them
+        /// </summary>
+        private void InitCoreScanner()
+        {
+            try
+            {
+                int status;
+                coreScanner = new CoreScanner.CCoreScannerClass();
+                coreScanner.Open(appHandle, scannerTypes, (short)scannerTypes.Length, out status);
+                isCoreScnrOpen = (status == (int)CoreScannerStatus.Success);
+                if (!isCoreScnrOpen)
+                {
+                    Log(1, string.Format("CoreScanner Open failed, status: {0}", status));
+                    return;
+                }
+
+                coreScanner.PNPEvent += CoreScannerPnPEventOccurred;
+                coreScanner.BarcodeEvent += CoreScannerBarcodeEventOccurred;
+                coreScanner.ImageEvent += CoreScannerImageEventOccured;
+                coreScanner.ScanRMDEvent += CoreScannerScanRmdEventOccurred;
+                coreScanner.ScannerNotificationEvent += delegate(short notificationType, ref string scannerData)
+                {
+                    ScannerNotificationEventArgs notificationArgs;
+                    if (CreateScannerNotificationArgs(scannerData, notificationType, out notificationArgs)
+                        && notificationArgs != null && ScannerNotificationEventOccured != null)
+                    {
+                        ScannerNotificationEventOccured(this, notificationArgs);
+                    }
+                };
+
+                string inXml = EVENT_REGISTRATION_INARGS;
+                string outXml;
+                InvokeCoreScannerExecCommand(OP_REGISTER_FOR_EVENTS, ref inXml, out outXml, out status, false);
+            }
+            catch (Exception ex)
+            {
+                isCoreScnrOpen = false;
+                Log(1, ex);
+            }
+        }
+
+        private void CloseCoreScanner()
+        {
+            if (isCoreScnrOpen)
+            {
+                int status;
+                coreScanner.Close(appHandle, out status);
+                isCoreScnrOpen = false;
+            }
+        }
+
+        internal static bool IsCoreScannerAvailable()
+        {
+            return isCoreScnrOpen;
+        }
+
+        /// <summary>
+        /// True for the loopback address and the addresses of this host
+        /// </summary>
+        internal static bool IsLocalHost(IPAddress ipAddress)
+        {
+            return IPAddress.IsLoopback(ipAddress) || Array.IndexOf(hostAddresses, ipAddress) >= 0;
+        }
+
+        internal static bool IsLocalScanner(IScanner scanner)
+        {
+            return IsLocalHost(scanner.HostIpAddress);
+        }
+        #endregion
     }
 }

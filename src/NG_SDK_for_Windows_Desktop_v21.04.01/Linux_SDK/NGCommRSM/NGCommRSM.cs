@@ -19,7 +19,7 @@ namespace NGCommRSM
         //logfile path from Windows Registry [HKEY_LOCAL_MACHINE\SOFTWARE\Debug\NGCommRSM.dll] key value [filepath]
         internal readonly StreamWriter logfileWriter = null;
         bool directCoreScannerAccess = false;
-		static CoreScanner.CCoreScannerClass  coreScanner;
+		CoreScanner.CCoreScannerClass  coreScanner;
 		static IPAddress[] hostAddresses;
 
 		const int STRING_BUILDER_DEFAULT_CAPACITY = 512;

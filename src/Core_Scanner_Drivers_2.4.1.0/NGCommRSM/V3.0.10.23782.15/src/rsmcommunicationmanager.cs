@@ -4,7 +4,6 @@ using System.Net;
 using System.Management;
 using System.Threading;
 using System.Xml.Serialization;
-using RSMDiscoveryManager;
 
 namespace NGCommRSM
 {
