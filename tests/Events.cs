@@ -36,9 +36,8 @@ namespace NGCommRSM.Tests
             return e;
         }
 
-        public bool Any(TimeSpan wait)
+        public bool Any(TimeSpan wait, out T e)
         {
-            T e;
             return received.TryTake(out e, wait);
         }
     }
