@@ -19,6 +19,8 @@ namespace Stubs
 
         /// <summary>Raised after a scanner was attached (true) or detached (false)</summary>
         internal static event Action<SimScanner, bool> Plugged;
+        /// <summary>Raised after a scanner was detached and taken off the host it left</summary>
+        internal static event Action<SimScanner, SimHost> Left;
         /// <summary>Raised when a scanner reads a barcode</summary>
         internal static event Action<SimScanner, int, string> Scanned;
         /// <summary>Raised when a scanner sends a notification</summary>
@@ -81,6 +83,7 @@ namespace Stubs
             {
                 Detach(child);
             }
+            SimHost host = scanner.Host;
             Plugged?.Invoke(scanner, false);
             lock (SyncObject)
             {
@@ -88,6 +91,7 @@ namespace Stubs
                 scanner.Host = null;
                 scanner.Cradle = null;
             }
+            Left?.Invoke(scanner, host);
         }
 
         /// <summary>The scanner reads a barcode: a barcode event, or an image of it in image mode</summary>

@@ -110,6 +110,8 @@ namespace Stubs
         public string NewFirmware { get; private set; }
         public int Reboots { get; private set; }
         public List<int> BeeperLedCodes { get; } = new List<int>();
+        /// <summary>Whether a firmware download is underway</summary>
+        internal bool FirmwareUpdating { get { return firmwareUpdating; } }
         /// <summary>Whether a scan is captured as an image</summary>
         public bool ImageMode { get; internal set; }
 

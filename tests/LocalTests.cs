@@ -197,6 +197,9 @@ namespace NGCommRSM.Tests
             progress.Next();
             Assert.True(manager.AbortFirmwareUpdate(scanners[0]));
             AsyncCompletedEventArgs abortedUpdate = completed.Next();
+            while (progress.Any(TimeSpan.Zero, out _))
+            {
+            }
             manager.UpdateFirmwareAsync(scanners[1], states[1], FirmwareFile("CAACJS00-004-R03", 400), true);
             progress.Next();
             manager.CancelAsync(states[1]);

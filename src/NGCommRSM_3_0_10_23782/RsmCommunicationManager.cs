@@ -839,7 +839,10 @@ namespace NGCommRSM
                 {
                     instance.UpdateFirmwareCompleted(instance, completedArgs);
                 }
-                FirmwareUpdateStateCollection.Instance().RemoveValue(scanner.Key); 
+                if (FirmwareUpdateStateCollection.Instance().GetValue(scanner.Key, out firmwareUpdateState) && firmwareUpdateState.CallState == callState)
+                {
+                    FirmwareUpdateStateCollection.Instance().RemoveValue(scanner.Key); 
+                }
                 
             }
         }

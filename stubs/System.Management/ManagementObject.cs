@@ -79,6 +79,7 @@ namespace System.Management
                     properties.Add(new PropertyData("ConfigurationFilename", scanner.Attributes[616].Value));
                     properties.Add(new PropertyData("RSMVersion", scanner.Attributes[20011].Value));
                     properties.Add(new PropertyData("MiddlewareDriverVersion", host.DriverVersion));
+                    properties.Add(new PropertyData("FirmwareUpdateStatus", scanner.FirmwareUpdating ? "Download in Progress" : string.Empty));
                 }
                 return new PropertyDataCollection(properties);
             }
