@@ -130,55 +130,31 @@ namespace NGCommRSM.Tests
             manager.SetAttributesCompleted -= completed.Handler;
         }
 
-        /// <summary>A firmware file of the given number of blocks, named after the firmware</summary>
-        private static string FirmwareFile(string firmware, int blocks)
-        {
-            string path = Path.Combine(Path.GetTempPath(), firmware + ".DAT");
-            File.WriteAllBytes(path, new byte[blocks * 128]);
-            return path;
-        }
-
         [Fact]
         public void FirmwareIsUpdatedAndActivated()
         {
             SimScanner sim = new SimScanner("DS8178-SR0F007ZZWW", "L0007", "CAACJS00-004-R01");
             IScanner scanner = Attach(sim);
-            object state = new object();
-            Events<UpdateFirmwareProgressChangedEventArgs> progress = new Events<UpdateFirmwareProgressChangedEventArgs>(e => e.UserState == state);
-            Events<AsyncCompletedEventArgs> completed = new Events<AsyncCompletedEventArgs>(e => e.UserState == state);
-            manager.UpdateFirmwareProgressChanged += progress.Handler;
-            manager.UpdateFirmwareCompleted += completed.Handler;
 
-            manager.UpdateFirmwareAsync(scanner, state, FirmwareFile("CAACJS00-004-R02", 20), false);
+            AsyncCompletedEventArgs completed = FirmwareUpdates.Run(manager, scanner, FirmwareUpdates.File("CAACJS00-004-R02", 20), out List<int> percents);
 
-            Assert.Null(completed.Next().Error);
-            List<int> percents = new List<int>();
-            while (progress.Any(TimeSpan.Zero, out UpdateFirmwareProgressChangedEventArgs e))
-            {
-                percents.Add(e.ProgressPercentage);
-            }
+            Assert.Null(completed.Error);
             Assert.Equal(percents.OrderBy(p => p), percents);
             Assert.Equal(99, percents.Last());
             Assert.Equal("CAACJS00-004-R02", sim.NewFirmware);
             Assert.Equal(ResponseStatusValues.Success, manager.ActivateNewFirmware(scanner).Status);
             Assert.Equal(ResponseStatusValues.Success, manager.RefreshScanner(ref scanner));
             Assert.Equal("CAACJS00-004-R02", scanner.Firmware);
-            manager.UpdateFirmwareProgressChanged -= progress.Handler;
-            manager.UpdateFirmwareCompleted -= completed.Handler;
         }
 
         [Fact]
         public void UpdatingFromAMissingFileFails()
         {
             IScanner scanner = Attach(new SimScanner("DS8178-SR0F007ZZWW", "L0008", "CAACJS00-004-R01"));
-            object state = new object();
-            Events<AsyncCompletedEventArgs> completed = new Events<AsyncCompletedEventArgs>(e => e.UserState == state);
-            manager.UpdateFirmwareCompleted += completed.Handler;
 
-            manager.UpdateFirmwareAsync(scanner, state, Path.Combine(Path.GetTempPath(), "missing.DAT"), false);
+            AsyncCompletedEventArgs completed = FirmwareUpdates.Run(manager, scanner, Path.Combine(Path.GetTempPath(), "missing.DAT"), out _);
 
-            Assert.Equal(ResponseStatusValues.FileNotFound, completed.Next().Error.Data[RsmCommunicationManager.ERROR_STATUS_CODE]);
-            manager.UpdateFirmwareCompleted -= completed.Handler;
+            Assert.Equal(ResponseStatusValues.FileNotFound, completed.Error.Data[RsmCommunicationManager.ERROR_STATUS_CODE]);
         }
 
         [Fact]
@@ -193,14 +169,14 @@ namespace NGCommRSM.Tests
             manager.UpdateFirmwareProgressChanged += progress.Handler;
             manager.UpdateFirmwareCompleted += completed.Handler;
 
-            manager.UpdateFirmwareAsync(scanners[0], states[0], FirmwareFile("CAACJS00-004-R03", 400), false);
+            manager.UpdateFirmwareAsync(scanners[0], states[0], FirmwareUpdates.File("CAACJS00-004-R03", 400), false);
             progress.Next();
             Assert.True(manager.AbortFirmwareUpdate(scanners[0]));
             AsyncCompletedEventArgs abortedUpdate = completed.Next();
             while (progress.Any(TimeSpan.Zero, out _))
             {
             }
-            manager.UpdateFirmwareAsync(scanners[1], states[1], FirmwareFile("CAACJS00-004-R03", 400), true);
+            manager.UpdateFirmwareAsync(scanners[1], states[1], FirmwareUpdates.File("CAACJS00-004-R03", 400), true);
             progress.Next();
             manager.CancelAsync(states[1]);
             AsyncCompletedEventArgs cancelledUpdate = completed.Next();
@@ -219,22 +195,18 @@ namespace NGCommRSM.Tests
         {
             SimScanner sim = new SimScanner("DS8178-SR0F007ZZWW", "L0011", "CAACJS00-004-R01");
             IScanner scanner = Attach(sim);
+            Assert.Null(FirmwareUpdates.Run(manager, scanner, FirmwareUpdates.File("CAACJS00-004-R04", 4), out _).Error);
             object state = new object();
-            Events<AsyncCompletedEventArgs> updated = new Events<AsyncCompletedEventArgs>(e => e.UserState == state);
             Events<RsmProgressChangedEventArgs> progress = new Events<RsmProgressChangedEventArgs>(e => e.UserState == state);
             Events<AsyncCompletedEventArgs> completed = new Events<AsyncCompletedEventArgs>(e => e.UserState == state);
-            manager.UpdateFirmwareCompleted += updated.Handler;
             manager.ActivateNewFirmwareProgressChanged += progress.Handler;
             manager.ActivateNewFirmwareCompleted += completed.Handler;
-            manager.UpdateFirmwareAsync(scanner, state, FirmwareFile("CAACJS00-004-R04", 4), false);
-            Assert.Null(updated.Next().Error);
 
             manager.ActivateNewFirmwareAsync(new[] { scanner }, state);
 
             Assert.Equal(ResponseStatusValues.Success, progress.Next().Response.Status);
             Assert.Null(completed.Next().Error);
             Assert.Equal("CAACJS00-004-R04", sim.Firmware);
-            manager.UpdateFirmwareCompleted -= updated.Handler;
             manager.ActivateNewFirmwareProgressChanged -= progress.Handler;
             manager.ActivateNewFirmwareCompleted -= completed.Handler;
         }

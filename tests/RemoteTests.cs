@@ -42,34 +42,6 @@ namespace NGCommRSM.Tests
             return sims.Select(sim => scanners.Single(s => s.SerialNumber == sim.Serial)).ToArray();
         }
 
-        /// <summary>Updates the scanner's firmware from the file; the completion, and the progress percentages before it</summary>
-        private AsyncCompletedEventArgs UpdateFirmware(IScanner scanner, string file, out List<int> percents)
-        {
-            object state = new object();
-            Events<UpdateFirmwareProgressChangedEventArgs> progress = new Events<UpdateFirmwareProgressChangedEventArgs>(e => e.UserState == state);
-            Events<AsyncCompletedEventArgs> completed = new Events<AsyncCompletedEventArgs>(e => e.UserState == state);
-            manager.UpdateFirmwareProgressChanged += progress.Handler;
-            manager.UpdateFirmwareCompleted += completed.Handler;
-            manager.UpdateFirmwareAsync(scanner, state, file, false);
-            AsyncCompletedEventArgs result = completed.Next();
-            percents = new List<int>();
-            while (progress.Any(TimeSpan.Zero, out UpdateFirmwareProgressChangedEventArgs e))
-            {
-                percents.Add(e.ProgressPercentage);
-            }
-            manager.UpdateFirmwareProgressChanged -= progress.Handler;
-            manager.UpdateFirmwareCompleted -= completed.Handler;
-            return result;
-        }
-
-        /// <summary>A firmware file of the given number of blocks, named after the firmware</summary>
-        private static string FirmwareFile(string firmware, int blocks)
-        {
-            string path = Path.Combine(Path.GetTempPath(), firmware + ".DAT");
-            File.WriteAllBytes(path, new byte[blocks * 128]);
-            return path;
-        }
-
         [Fact]
         public void HostsAreRegisteredByAddressRangeAndNetwork()
         {
@@ -338,7 +310,7 @@ namespace NGCommRSM.Tests
             SimScanner sim = new SimScanner(Model, "R0401", Firmware);
             IScanner scanner = Discover("192.0.2.40", sim)[0];
 
-            AsyncCompletedEventArgs completed = UpdateFirmware(scanner, FirmwareFile("PAABLS00-005-R02", 20), out List<int> percents);
+            AsyncCompletedEventArgs completed = FirmwareUpdates.Run(manager, scanner, FirmwareUpdates.File("PAABLS00-005-R02", 20), out List<int> percents);
 
             Assert.Null(completed.Error);
             Assert.Equal(percents.OrderBy(p => p), percents);
@@ -351,7 +323,7 @@ namespace NGCommRSM.Tests
         {
             IScanner scanner = Discover("192.0.2.41", new SimScanner(Model, "R0411", Firmware))[0];
 
-            AsyncCompletedEventArgs completed = UpdateFirmware(scanner, Path.Combine(Path.GetTempPath(), "missing-R0411.DAT"), out _);
+            AsyncCompletedEventArgs completed = FirmwareUpdates.Run(manager, scanner, Path.Combine(Path.GetTempPath(), "missing-R0411.DAT"), out _);
 
             Assert.Equal(RsmCommunicationManager.METHOD_FAILURE, completed.Error.Message);
             Assert.Equal(ResponseStatusValues.FileNotFound, completed.Error.Data[RsmCommunicationManager.ERROR_STATUS_CODE]);
@@ -367,7 +339,7 @@ namespace NGCommRSM.Tests
             Events<AsyncCompletedEventArgs> completed = new Events<AsyncCompletedEventArgs>(e => states.Contains(e.UserState));
             manager.UpdateFirmwareProgressChanged += progress.Handler;
             manager.UpdateFirmwareCompleted += completed.Handler;
-            string file = FirmwareFile("PAABLS00-005-R03", 400);
+            string file = FirmwareUpdates.File("PAABLS00-005-R03", 400);
 
             manager.UpdateFirmwareAsync(scanners[0], states[0], file, false);
             progress.Next();
@@ -400,9 +372,9 @@ namespace NGCommRSM.Tests
             manager.UpdateFirmwareProgressChanged += progress.Handler;
             manager.UpdateFirmwareCompleted += completed.Handler;
 
-            manager.UpdateFirmwareAsync(scanner, states[0], FirmwareFile("PAABLS00-005-R06", 200), false);
+            manager.UpdateFirmwareAsync(scanner, states[0], FirmwareUpdates.File("PAABLS00-005-R06", 200), false);
             progress.Next();
-            manager.UpdateFirmwareAsync(scanner, states[1], FirmwareFile("PAABLS00-005-R07", 2), false);
+            manager.UpdateFirmwareAsync(scanner, states[1], FirmwareUpdates.File("PAABLS00-005-R07", 2), false);
             AsyncCompletedEventArgs second = completed.Next();
             AsyncCompletedEventArgs first = completed.Next();
 
@@ -419,7 +391,7 @@ namespace NGCommRSM.Tests
         public void NewFirmwareIsActivated()
         {
             IScanner scanner = Discover("192.0.2.43", new SimScanner(Model, "R0431", Firmware))[0];
-            Assert.Null(UpdateFirmware(scanner, FirmwareFile("PAABLS00-005-R04", 2), out _).Error);
+            Assert.Null(FirmwareUpdates.Run(manager, scanner, FirmwareUpdates.File("PAABLS00-005-R04", 2), out _).Error);
 
             Assert.Equal(ResponseStatusValues.Success, manager.ActivateNewFirmware(scanner).Status);
 
@@ -431,7 +403,7 @@ namespace NGCommRSM.Tests
         public void NewFirmwareIsActivatedAsynchronously()
         {
             IScanner scanner = Discover("192.0.2.44", new SimScanner(Model, "R0441", Firmware))[0];
-            Assert.Null(UpdateFirmware(scanner, FirmwareFile("PAABLS00-005-R05", 2), out _).Error);
+            Assert.Null(FirmwareUpdates.Run(manager, scanner, FirmwareUpdates.File("PAABLS00-005-R05", 2), out _).Error);
             object state = new object();
             Events<RsmProgressChangedEventArgs> progress = new Events<RsmProgressChangedEventArgs>(e => e.UserState == state);
             Events<AsyncCompletedEventArgs> completed = new Events<AsyncCompletedEventArgs>(e => e.UserState == state);
