@@ -17,10 +17,11 @@ namespace Stubs
         internal static readonly object SyncObject = new object();
         private static readonly Dictionary<IPAddress, SimHost> hosts = new Dictionary<IPAddress, SimHost>();
 
-        /// <summary>Raised after a scanner was attached (true) or detached (false)</summary>
-        internal static event Action<SimScanner, bool> Plugged;
-        /// <summary>Raised after a scanner was detached and taken off the host it left</summary>
-        internal static event Action<SimScanner, SimHost> Left;
+        /// <summary>
+        /// Raised once a scanner is attached to (true) or detached from (false) a host, with the cradle it is
+        /// or was paired with
+        /// </summary>
+        internal static event Action<SimScanner, SimHost, SimScanner, bool> Plugged;
         /// <summary>Raised when a scanner reads a barcode</summary>
         internal static event Action<SimScanner, int, string> Scanned;
         /// <summary>Raised when a scanner sends a notification</summary>
@@ -73,7 +74,7 @@ namespace Stubs
                 scanner.Cradle = cradle;
                 host.Scanners.Add(scanner);
             }
-            Plugged?.Invoke(scanner, true);
+            Plugged?.Invoke(scanner, host, cradle, true);
         }
 
         /// <summary>Detaches the scanner, and the cordless scanners paired with it, from its host</summary>
@@ -84,14 +85,14 @@ namespace Stubs
                 Detach(child);
             }
             SimHost host = scanner.Host;
-            Plugged?.Invoke(scanner, false);
+            SimScanner cradle = scanner.Cradle;
             lock (SyncObject)
             {
-                scanner.Host.Scanners.Remove(scanner);
+                host.Scanners.Remove(scanner);
                 scanner.Host = null;
                 scanner.Cradle = null;
             }
-            Left?.Invoke(scanner, host);
+            Plugged?.Invoke(scanner, host, cradle, false);
         }
 
         /// <summary>The scanner reads a barcode: a barcode event, or an image of it in image mode</summary>

@@ -215,14 +215,14 @@ namespace CoreScanner
         {
             lock (Bench.SyncObject)
             {
-                return Bench.LocalHost.Scanners.Where(IsServed).ToArray();
+                return Bench.LocalHost.Scanners.Where(s => IsServed(s, s.Host)).ToArray();
             }
         }
 
-        private bool IsServed(SimScanner scanner)
+        private bool IsServed(SimScanner scanner, SimHost host)
         {
             short[] types = openedTypes;
-            return types != null && scanner.Host == Bench.LocalHost && types.Contains(modeTypes[scanner.HostMode]);
+            return types != null && host == Bench.LocalHost && types.Contains(modeTypes[scanner.HostMode]);
         }
 
         /// <summary>Model and serial number; a keyboard or table-top host mode does not report them</summary>
@@ -242,7 +242,7 @@ namespace CoreScanner
         /// <summary>The scanner element with the elements of the cordless scanners paired with it nested inside</summary>
         private string TopologyXml(SimScanner scanner)
         {
-            return ScannerXml(scanner, string.Concat(Bench.Children(scanner).Where(IsServed).Select(TopologyXml)));
+            return ScannerXml(scanner, string.Concat(Bench.Children(scanner).Where(s => IsServed(s, s.Host)).Select(TopologyXml)));
         }
 
         private bool Registered(int eventType)
@@ -254,16 +254,16 @@ namespace CoreScanner
         /// Attached (type 0, status 1) or detached (type 1, status 0); a cordless scanner comes nested in its
         /// cradle, and pnp marks the scanner that came or went
         /// </summary>
-        private void OnPlugged(SimScanner scanner, bool attached)
+        private void OnPlugged(SimScanner scanner, SimHost host, SimScanner cradle, bool attached)
         {
-            if (!IsServed(scanner) || !Registered(PnpEvents))
+            if (!IsServed(scanner, host) || !Registered(PnpEvents))
             {
                 return;
             }
             string element = ScannerXml(scanner, "<pnp>1</pnp>");
-            if (scanner.Cradle != null)
+            if (cradle != null)
             {
-                element = ScannerXml(scanner.Cradle, "<pnp>0</pnp>" + element);
+                element = ScannerXml(cradle, "<pnp>0</pnp>" + element);
             }
             string pnpData = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><outArgs><arg-xml><scanners>" + element
                 + "</scanners><status>" + (attached ? 1 : 0) + "</status></arg-xml></outArgs>";
@@ -273,7 +273,7 @@ namespace CoreScanner
         /// <summary>A barcode event, or in image mode an image event with the barcode's bars</summary>
         private void OnScanned(SimScanner scanner, int barcodeType, string data)
         {
-            if (!IsServed(scanner))
+            if (!IsServed(scanner, scanner.Host))
             {
                 return;
             }
@@ -303,7 +303,7 @@ namespace CoreScanner
 
         private void OnNotified(SimScanner scanner, short notificationType)
         {
-            if (IsServed(scanner) && Registered(OtherEvents))
+            if (IsServed(scanner, scanner.Host) && Registered(OtherEvents))
             {
                 string scannerData = "<outArgs><scannerID>" + scanner.Id + "</scannerID><arg-xml>" + Identity(scanner)
                     + "</arg-xml></outArgs>";

@@ -1,7 +1,6 @@
 // Stand-in for System.Management (WMI), not the vendor's code: event subscriptions on a host of the bench
 // (see ../Bench.cs). A started watcher receives the SymbScnrDiscoveryEvent of each scanner attached to its
-// host or detached from it (once the scanner is off the host, as WMI reports a removal), and the
-// SymbScnrFirmwareUpdateEvents of its host's firmware updates.
+// host or detached from it, and the SymbScnrFirmwareUpdateEvents of its host's firmware updates.
 using System.Collections.Generic;
 using System.Linq;
 using Stubs;
@@ -37,25 +36,15 @@ namespace System.Management
 
         static ManagementEventWatcher()
         {
-            // an attached scanner is announced once it is on its host, a detached one once it is off it
-            Bench.Plugged += (scanner, attached) =>
+            Bench.Plugged += (scanner, host, cradle, attached) =>
             {
-                if (attached)
-                {
-                    Deliver(scanner.Host, DiscoveryEventClass, DiscoveryEvent(scanner, true));
-                }
+                ManagementBaseObject discoveryEvent = new ManagementBaseObject();
+                discoveryEvent["SerialNumber"] = scanner.Serial;
+                discoveryEvent["PartNumber"] = scanner.Model;
+                discoveryEvent["Status"] = attached ? 1 : 0;
+                discoveryEvent["EventData"] = (attached ? "Attached " : "Detached ") + scanner.Model + " " + scanner.Serial;
+                Deliver(host, DiscoveryEventClass, discoveryEvent);
             };
-            Bench.Left += (scanner, host) => Deliver(host, DiscoveryEventClass, DiscoveryEvent(scanner, false));
-        }
-
-        private static ManagementBaseObject DiscoveryEvent(SimScanner scanner, bool attached)
-        {
-            ManagementBaseObject discoveryEvent = new ManagementBaseObject();
-            discoveryEvent["SerialNumber"] = scanner.Serial;
-            discoveryEvent["PartNumber"] = scanner.Model;
-            discoveryEvent["Status"] = attached ? 1 : 0;
-            discoveryEvent["EventData"] = (attached ? "Attached " : "Detached ") + scanner.Model + " " + scanner.Serial;
-            return discoveryEvent;
         }
 
         public ManagementEventWatcher(ManagementScope scope, EventQuery query)
