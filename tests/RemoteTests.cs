@@ -186,14 +186,17 @@ namespace NGCommRSM.Tests
             SimScanner sim = new SimScanner(Model, "R0361", Firmware);
             IScanner scanner = Discover("192.0.2.36", sim)[0];
             IScanner stranger = new Scanner(IPAddress.Parse("192.0.2.36"), "R0369", Model);
+            // the same Key, with a serial number that its WMI object does not match
+            IScanner padded = new Scanner(scanner.HostIpAddress, "R0361 ", Model);
             object state = new object();
             Events<RsmProgressChangedEventArgs> progress = new Events<RsmProgressChangedEventArgs>(e => e.UserState == state);
             Events<AsyncCompletedEventArgs> completed = new Events<AsyncCompletedEventArgs>(e => e.UserState == state);
             manager.GetConfigurationsProgressChanged += progress.Handler;
             manager.GetConfigurationsCompleted += completed.Handler;
 
-            manager.GetConfigurationsAsync(new[] { scanner, stranger }, state);
+            manager.GetConfigurationsAsync(new[] { padded, scanner, stranger }, state);
 
+            Assert.Equal(RsmCommunicationManager.ATTRIBUTE_IDENTITIES_MISSING, progress.Next().Error.Message);
             RsmProgressChangedEventArgs configuration = progress.Next();
             Assert.Equal(ResponseStatusValues.Success, configuration.Response.Status);
             Assert.Equal("<attrib_list>" + string.Concat(sim.Attributes.Select(a => Attribute(a.Key, a.Value.Datatype, a.Value.Value)))

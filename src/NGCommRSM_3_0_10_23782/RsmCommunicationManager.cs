@@ -25,9 +25,9 @@ namespace NGCommRSM
             IScanner[] scanners = callState.Scanners;
             callState.TotalCount = scanners.Length;
             int percentComplete = 0;
-            Exception error = null;
             foreach (IScanner scanner in scanners)
             {
+                Exception error = null;
                 if (callState.Cancelled)
                 {
                     canceledError = new Exception(METHOD_CANCELLED);
@@ -194,7 +194,7 @@ namespace NGCommRSM
                             if (scannerInColl.ConfigQueryString == null)
                             {
                                 callState.Error = syncCallState.Error;
-                                instance.Log(string.Format("Retry of getting ConfigQueryString failed. Error: {0}", syncCallState.Error.Message));
+                                instance.Log(string.Format("Retry of getting ConfigQueryString failed. Error: {0}", syncCallState.Error?.Message));
                             }
                         }
                         Thread.Sleep(0);
