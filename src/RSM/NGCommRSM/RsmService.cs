@@ -896,12 +896,12 @@ namespace NGCommRSM
             string status = string.Empty;
             List<IScanner> scannerList = new List<IScanner>();
             string scannerId = string.Empty;
-            string parentID = string.Empty; 
-            string scannerType = string.Empty;
-            string pnpEventType = string.Empty;
 
             foreach (XmlNode scannerNode in xmlDoc.SelectNodes("//scanner"))
             {
+                string parentID = string.Empty; 
+                string scannerType = string.Empty;
+                string pnpEventType = string.Empty;
                 scannerId = scannerNode[TAG_NAME_SCANNERID].InnerText;
                 if (scannerNode.Attributes[ATTRIB_SCNR_TYPE] != null)
                     scannerType = scannerNode.Attributes[ATTRIB_SCNR_TYPE].InnerText;

@@ -67,7 +67,7 @@ namespace NGCommRSM
           bool contains = dictionary.TryGetValue(scanner.Key, out _scanner);
           if (contains)
           {
-              if (_scanner.HostIpAddress == scanner.HostIpAddress)
+              if (_scanner.HostIpAddress.Equals(scanner.HostIpAddress))
               {
                   removed = dictionary.Remove(scanner.Key);
               }
