@@ -93,7 +93,7 @@ namespace NGCommRSM.Tests
             manager.StoreAttributesProgressChanged += progress.Handler;
             manager.StoreAttributesCompleted += completed.Handler;
             ScannerAttributeValues values = new ScannerAttributeValues(scanner,
-                Attribute(1, "F", "False") + Attribute(2, "F", "False") + Attribute(3, "F", "True") + Attribute(140, "B", "3"));
+                Attribute(1, "F", "False") + Attribute(2, "F", "False") + "\n" + Attribute(3, "F", "True") + "\n" + Attribute(140, "B", "3"));
             values.GroupSize = 2;
             values.ExclusionList.Add(3);
 

@@ -20,7 +20,7 @@ namespace NGCommRSM.Tests
         public int GroupSize { get; set; }
         public IScanner Scanner { get; private set; }
 
-        /// <summary>An attribute element, written as the library reads them: with no white space around</summary>
+        /// <summary>An attribute element, written as the library returns them: with no white space around</summary>
         public static string Attribute(int id, string datatype, string value)
         {
             return "<attribute><id>" + id + "</id><datatype>" + datatype + "</datatype><value>" + value + "</value></attribute>";

@@ -493,7 +493,7 @@ namespace NGCommRSM
             }
 
             StringReader stringReader = new StringReader(scannerAttributes.AttributeValues);
-            XmlReader xmlReader = XmlReader.Create(stringReader);
+            XmlReader xmlReader = XmlReader.Create(stringReader, new XmlReaderSettings { IgnoreWhitespace = true });
 
             List<string> attrGroup = new List<string>();
             List<string> lastList = new List<string>();
