@@ -409,7 +409,7 @@ namespace NGCommRSM
         internal static void DispatchDiscoveryEvents()
         {
             Instance().Log(4, string.Format("{0} entered thread proc", Thread.CurrentThread.Name));
-            int RunTimeout = OP_RSM_ALL_ATTR_GET;
+            int RunTimeout = 5000;
 
             while (true)
             {
@@ -1020,7 +1020,7 @@ namespace NGCommRSM
                 }
                 return false;
             }
-            else if (startAbytes[0] >= SWITCHING_TT)
+            else if (startAbytes[0] >= 128)
             {
                 if ((startAbytes[0] == endAbytes[0]) &&
                      (startAbytes[1] == endAbytes[1]))
@@ -1229,7 +1229,7 @@ namespace NGCommRSM
             // For LS9208 the ids should be reduced to batches of 5 ids
             if (family == SCNR_FAM_DS6707)
             {
-                BatchSize = CSCNR_STATUS_LOCKED;
+                BatchSize = 10;
             }
             else if (family == SCNR_FAM_LS9208)
             {
@@ -1237,7 +1237,7 @@ namespace NGCommRSM
             }
             else // other scnr
             {
-                BatchSize = CSCNR_STATUS_LOCKED;
+                BatchSize = 10;
             }
             return BatchSize;
         }
