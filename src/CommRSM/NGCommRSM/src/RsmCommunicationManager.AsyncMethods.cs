@@ -81,7 +81,7 @@ namespace NGCommRSM
                                     if (outMgmtParams != null)
                                     {
                                         string mgmtResult = outMgmtParams[RETURN_VALUE].ToString();
-                                        if (mgmtResult.Equals("0"))
+                                        if (mgmtResult.Equals(STATUS_SUCCESS))
                                         {
                                             string attributeIdentityList = outMgmtParams[ATTRIBUTES].ToString();
                                             scannerResponse.SetResponse(attributeIdentityList);
@@ -198,7 +198,7 @@ namespace NGCommRSM
                             }
                         }
                         Thread.Sleep(0);
-                        if (++retryCount > 3)
+                        if (++retryCount > GET_ATTRIBUTE_IDENTITIES_RETRY_COUNT)
                         {
                             break;
                         }
@@ -240,7 +240,7 @@ namespace NGCommRSM
                                         if (outMgmntParams != null)
                                         {
                                             string mgmtResult = outMgmntParams[RETURN_VALUE].ToString();
-                                            if (mgmtResult.Equals("0"))
+                                            if (mgmtResult.Equals(STATUS_SUCCESS))
                                             {
                                                 string configurations = outMgmntParams[ATTRIBUTE_VALUE_LIST].ToString();
                                                 scannerResponse.SetResponse(configurations);
@@ -394,7 +394,7 @@ namespace NGCommRSM
                                 if (outMgmntParams != null)
                                 {
                                     string mgmtResult = outMgmntParams[RETURN_VALUE].ToString();
-                                    if (mgmtResult.Equals("0"))
+                                    if (mgmtResult.Equals(STATUS_SUCCESS))
                                     {
                                         scannerResponse.SetStatus(ResponseStatusValues.Success);
                                     }
@@ -622,7 +622,7 @@ namespace NGCommRSM
                                         if (outMgmntParams != null)
                                         {
                                             string mgmtResult = outMgmntParams[RETURN_VALUE].ToString();
-                                            if (mgmtResult.Equals("0"))
+                                            if (mgmtResult.Equals(STATUS_SUCCESS))
                                             {
                                                 scannerResponse.SetStatus(ResponseStatusValues.Success);
                                             }
@@ -798,7 +798,7 @@ namespace NGCommRSM
                                 if (outMgmntParams != null)
                                 {
                                     string mgmtResult = outMgmntParams[RETURN_VALUE].ToString();
-                                    if (!mgmtResult.Equals("0"))
+                                    if (!mgmtResult.Equals(STATUS_SUCCESS))
                                     {
                                         instance.Log(string.Format("UpdateFirmware to scanner S/N:{0} failed. Return value: {1} ", scanner.SerialNumber, mgmtResult));                                        
                                         error = new Exception(METHOD_FAILURE);
@@ -908,7 +908,7 @@ namespace NGCommRSM
                                 if (outMgmntParams != null)
                                 {
                                     string mgmtResult = outMgmntParams[RETURN_VALUE].ToString();
-                                    if (mgmtResult.Equals("0"))
+                                    if (mgmtResult.Equals(STATUS_SUCCESS))
                                     {
                                         scannerResponse.SetStatus(ResponseStatusValues.Success);
                                     }

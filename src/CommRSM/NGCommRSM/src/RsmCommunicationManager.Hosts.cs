@@ -114,7 +114,7 @@ namespace NGCommRSM
                         scnr.Id = scnrId;
                         scnr.ScannerType = SCANNER_HIDKB;
 
-                        this.switchingInProgressDictionary[scnrId] = this.switchingInProgressDictionary[scnrId] | 1;
+                        this.switchingInProgressDictionary[scnrId] = this.switchingInProgressDictionary[scnrId] | SWITCHING_HIDKB;
 
                         Thread t = new Thread(switchToRSMAsync);
                         t.IsBackground = true;
@@ -135,7 +135,7 @@ namespace NGCommRSM
                         scnr.Id = scnrId;
                         scnr.ScannerType = SCANNER_IBMHID;
 
-                        this.switchingInProgressDictionary[scnrId] = this.switchingInProgressDictionary[scnrId] | 2;
+                        this.switchingInProgressDictionary[scnrId] = this.switchingInProgressDictionary[scnrId] | SWITCHING_OPOS;
 
                         Thread t = new Thread(switchToRSMAsync);
                         t.IsBackground = true;
@@ -164,7 +164,7 @@ namespace NGCommRSM
                                 if (xnode.SelectSingleNode(TAG_NAME_SERIAL).InnerText == "")
                                 {
                                     //snapi scanners without serial number cannot be identified, so they are autoswitched.
-                                    this.switchingInProgressDictionary[scnrId] = this.switchingInProgressDictionary[scnrId] | 4 | 8;
+                                    this.switchingInProgressDictionary[scnrId] = this.switchingInProgressDictionary[scnrId] | SWITCHING_SNAPI | SWITCHING_SNAPI_ERROR;
 
                                     Thread t = new Thread(switchToRSMAsync);
                                     t.IsBackground = true;
@@ -969,7 +969,7 @@ namespace NGCommRSM
 									if (null != outParams)
 									{
 										string returnValue = outParams[RETURN_VALUE].ToString();
-										if (returnValue.Equals("0"))
+										if (returnValue.Equals(STATUS_SUCCESS))
 										{
 											response.SetResponse(outParams[ATTRIBUTE_VALUE_LIST].ToString());
 											response.SetStatus(ResponseStatusValues.Success);

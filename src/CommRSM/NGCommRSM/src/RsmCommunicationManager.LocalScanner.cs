@@ -489,7 +489,7 @@ namespace NGCommRSM
                                     }
                                     if (scanner.ScannerType == SCANNER_HIDKB)
                                     {
-                                        switchingInProgressDictionary[scanner.Id] |= 1;
+                                        switchingInProgressDictionary[scanner.Id] |= SWITCHING_HIDKB;
                                         // HID device is re-enumerated on switch, requesting auto switch using 
                                         // discovery event will result in loss of action. so for HID device
                                         // start switching context in a new seperate thread
@@ -513,14 +513,14 @@ namespace NGCommRSM
                                         {
                                             if (switchingInProgressDictionary[scanner.Id] == 0)
                                             {
-                                                switchingInProgressDictionary[scanner.Id] |= 2;
+                                                switchingInProgressDictionary[scanner.Id] |= SWITCHING_OPOS;
                                                 // Start SNAPI mode switching only. Follow on process SSI will be done on response of SNAPI switch
                                                 Thread switchSessionThread = new Thread(new ParameterizedThreadStart(switchToRSMAsync));
                                                 switchSessionThread.IsBackground = true;
                                                 switchSessionThread.Start(scanner);
                                                 continue;
                                             }
-                                            else if ((switchingInProgressDictionary[scanner.Id] & 8) == 8)
+                                            else if ((switchingInProgressDictionary[scanner.Id] & SWITCHING_SNAPI_ERROR) == SWITCHING_SNAPI_ERROR)
                                             {
                                                 if ((switchingInProgressDictionary[scanner.Id] & SWITCHING_REBOOT) != SWITCHING_REBOOT)
                                                 {
@@ -548,10 +548,10 @@ namespace NGCommRSM
                                         }
                                         else
                                         {
-                                            switchingInProgressDictionary[scanner.Id] |= 4;
+                                            switchingInProgressDictionary[scanner.Id] |= SWITCHING_SNAPI;
                                             if (scanner.SerialNumber == string.Empty && scanner.Model == string.Empty)
                                             {
-                                                switchingInProgressDictionary[scanner.Id] |= 8;
+                                                switchingInProgressDictionary[scanner.Id] |= SWITCHING_SNAPI_ERROR;
                                                 // Start SSI mode switching
                                                 Thread switchSessionThread = new Thread(new ParameterizedThreadStart(switchToRSMAsync));
                                                 switchSessionThread.IsBackground = true;
@@ -633,7 +633,7 @@ namespace NGCommRSM
 
             BarcodeDataArgs imageDataEventEventArg = null;
 
-            if (eventType == 1)
+            if (eventType == IMAGE_COMPLETE)
             {
                 Array data = (Array)sfImageDataObj;
                 long len = data.LongLength;
@@ -922,7 +922,7 @@ namespace NGCommRSM
                     Scanner scanner = new Scanner(RsmCommunicationManager.LOCALHOST, serial, model);
                     /*Check if scanner is being dicscovered or lost, device arrival events also contain PNP_STATUS 0 
                      * but for cordless scanners hence we special handle that*/
-                    if (string.IsNullOrEmpty(pnpEventType) || pnpEventType == "1" || (pnpEventType == "0" && eventType == 0))
+                    if (string.IsNullOrEmpty(pnpEventType) || pnpEventType == "1" || (pnpEventType == "0" && eventType == SCANNER_ATTACHED))
                     {
                         scanner.Id = scnid;
                         scanner.ScannerType = scannerType;

@@ -183,7 +183,7 @@ namespace NGCommRSM
 							if (outParams != null)
 							{
 								returnVal = outParams[RETURN_VALUE].ToString();
-								if (returnVal.Equals("0"))
+								if (returnVal.Equals(STATUS_SUCCESS))
 								{
 									response.SetResponse(outParams[ATTRIBUTE_VALUE_LIST].ToString());
 									response.SetStatus(ResponseStatusValues.Success);
@@ -388,7 +388,7 @@ namespace NGCommRSM
 							if (outParams != null)
 							{
 								returnVal = outParams[RETURN_VALUE].ToString();
-								if (returnVal.Equals("0"))
+								if (returnVal.Equals(STATUS_SUCCESS))
 								{
 									resp.SetStatus(ResponseStatusValues.Success);
 								}
@@ -518,7 +518,7 @@ namespace NGCommRSM
 						if (outParams != null)
 						{
 							string returnVal = outParams[RETURN_VALUE].ToString();
-							if (returnVal.Equals("0"))
+							if (returnVal.Equals(STATUS_SUCCESS))
 							{
 								resp.SetStatus(ResponseStatusValues.Success);
 							}
@@ -642,7 +642,7 @@ namespace NGCommRSM
 						if (outParams != null)
 						{
 							string returnVal = outParams[RETURN_VALUE].ToString();
-							if (returnVal.Equals("0"))
+							if (returnVal.Equals(STATUS_SUCCESS))
 							{
 								resp.SetStatus(ResponseStatusValues.Success);
 							}
@@ -723,7 +723,7 @@ namespace NGCommRSM
 							if (outParams != null)
 							{
 								string returnVal = outParams[RETURN_VALUE].ToString();
-								if (returnVal.Equals("0"))
+								if (returnVal.Equals(STATUS_SUCCESS))
 								{
 									break;
 								}
@@ -790,7 +790,7 @@ namespace NGCommRSM
 						if (outParams != null)
 						{
 							string returnVal = outParams[RETURN_VALUE].ToString();
-							if (!returnVal.Equals("0"))
+							if (!returnVal.Equals(STATUS_SUCCESS))
 							{
 								return false;
 							}
@@ -871,7 +871,7 @@ namespace NGCommRSM
 							if (outParams != null)
 							{
 								string returnVal = outParams[RETURN_VALUE].ToString();
-								if (returnVal.Equals("0"))
+								if (returnVal.Equals(STATUS_SUCCESS))
 								{
 									resp.SetStatus(ResponseStatusValues.Success);
 								}
@@ -988,7 +988,7 @@ namespace NGCommRSM
 								if (outParams != null)
 								{
 									string returnVal = outParams[RETURN_VALUE].ToString();
-									if (returnVal.Equals("0"))
+									if (returnVal.Equals(STATUS_SUCCESS))
 									{
 										resp.SetStatus(ResponseStatusValues.Success);
 									}

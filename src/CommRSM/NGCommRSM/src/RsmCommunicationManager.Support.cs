@@ -392,7 +392,7 @@ namespace NGCommRSM
                 }
                 else // when connected to RSM1 , the RSM_VERSION will be missing from WMI attributes
                 {
-                    string attribRes = GetAttributeValue(mo, "20011");
+                    string attribRes = GetAttributeValue(mo, ATTRID_RSM_VERSION);
                     if ((attribRes != null) && (attribRes.Length > 0))
                     {
                         scnr.IsRSM2 = true;
@@ -531,7 +531,7 @@ namespace NGCommRSM
             switch (scanner.ScannerType)
             {
                 case SCANNER_HIDKB:
-                    if ((switchingInProgressDictionary[scanner.Id] | 1) == 1)
+                    if ((switchingInProgressDictionary[scanner.Id] | SWITCHING_HIDKB) == SWITCHING_HIDKB)
                     {
                         string inXml1 = string.Format(SWITCH_TO_SNAPI, scanner.Id);
                         for (int i = 0; i < 3; i++)
@@ -543,7 +543,7 @@ namespace NGCommRSM
                             }
                             else if (ret == 117)   //NGC-50740 scn command locked
                             {
-                                switchingInProgressDictionary[scanner.Id] |= 4 | 8;
+                                switchingInProgressDictionary[scanner.Id] |= SWITCHING_SNAPI | SWITCHING_SNAPI_ERROR;
                                 break;
                             }
                             else
@@ -593,7 +593,7 @@ namespace NGCommRSM
                     break;
 
                 case SCANNER_SNAPI:
-                    if ((switchingInProgressDictionary[scanner.Id] & 8) == 8)
+                    if ((switchingInProgressDictionary[scanner.Id] & SWITCHING_SNAPI_ERROR) == SWITCHING_SNAPI_ERROR)
                     {
                         string inXml3 = string.Format(SWITCH_TO_IBMHID, scanner.Id);
                         for (int i = 0; i < 3; i++)
@@ -921,7 +921,7 @@ namespace NGCommRSM
                         if (outParams != null)
                         {
                             string RetVal = outParams[RETURN_VALUE].ToString();
-                            if (!RetVal.Equals("0"))
+                            if (!RetVal.Equals(STATUS_SUCCESS))
                             {
                                 return false;
                             }
@@ -974,7 +974,7 @@ namespace NGCommRSM
                     if (outParams != null)
                     {
                         string RetVal = outParams[RETURN_VALUE].ToString();
-                        if (RetVal.Equals("0"))
+                        if (RetVal.Equals(STATUS_SUCCESS))
                         {
                             string XMLAttribute = outParams[ATTRIBUTE_VALUE_LIST].ToString();
                             if (XMLAttribute.Contains(START_TAG_VALUE))

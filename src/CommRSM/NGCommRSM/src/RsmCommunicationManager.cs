@@ -95,10 +95,10 @@ namespace NGCommRSM
         private static int appHandle = 0;
 
         private static short[] scannerTypes = new short[] {
-          6,
-          8,
-          2,
-          9
+          SCANNER_TYPE_IBMHID,
+          SCANNER_TYPE_HID,
+          SCANNER_TYPE_SNAPI,
+          SCANNER_TYPE_IBMTT
         };
 
         #region Logging
