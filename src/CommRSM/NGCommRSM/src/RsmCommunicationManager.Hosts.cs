@@ -118,7 +118,7 @@ namespace NGCommRSM
 
                         Thread t = new Thread(switchToRSMAsync);
                         t.IsBackground = true;
-                        t.Start((Object)scnr);
+                        t.Start(scnr);
                     }
                 }
                 foreach (XmlNode xnode in outXmlDoc.SelectNodes("/scanners/scanner[@type=\"USBIBMHID\"]" + "/scannerID/text()"))
@@ -139,7 +139,7 @@ namespace NGCommRSM
 
                         Thread t = new Thread(switchToRSMAsync);
                         t.IsBackground = true;
-                        t.Start((Object)scnr);
+                        t.Start(scnr);
                     }
                 }
                 //Autoswitch through USBCDC devices
@@ -168,7 +168,7 @@ namespace NGCommRSM
 
                                     Thread t = new Thread(switchToRSMAsync);
                                     t.IsBackground = true;
-                                    t.Start((Object)scnr);
+                                    t.Start(scnr);
                                 }
                                 else
                                 {
@@ -202,7 +202,7 @@ namespace NGCommRSM
 
                         Thread t = new Thread(switchToRSMAsync);
                         t.IsBackground = true;
-                        t.Start((Object)scnr);
+                        t.Start(scnr);
                     }
                 }
             }

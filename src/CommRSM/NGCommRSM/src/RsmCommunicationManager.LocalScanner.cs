@@ -444,7 +444,7 @@ namespace NGCommRSM
                                         }
                                     }
                                     // prepare list of scanners to populate topology
-                                    devs.Add((IScanner)sSc);
+                                    devs.Add(sSc);
                                 }
                             }
                         }

@@ -746,7 +746,7 @@ namespace NGCommRSM
                     int Progress = 0;
                     if (fwup.TotalBlocks != 0)
                     {
-                        Progress = (int)(fwup.DownloadedBlocks * 100 / fwup.TotalBlocks);
+                        Progress = fwup.DownloadedBlocks * 100 / fwup.TotalBlocks;
                     }
                     else
                     {
@@ -756,7 +756,7 @@ namespace NGCommRSM
                             int total = 0;
                             if (int.TryParse(strTotalBlk, out total) && (total != 0))
                             {
-                                Progress = (int)(fwup.DownloadedBlocks * 100 / total);
+                                Progress = fwup.DownloadedBlocks * 100 / total;
                             }
                         }
                     }
@@ -917,7 +917,7 @@ namespace NGCommRSM
                         IMOptions.Context = Qualifiers;
 
                         mo.Options = OGOptions;
-                        ManagementBaseObject outParams = mo.InvokeMethod((string)START_NEW_FIRMWARE, null, IMOptions);
+                        ManagementBaseObject outParams = mo.InvokeMethod(START_NEW_FIRMWARE, null, IMOptions);
                         if (outParams != null)
                         {
                             string RetVal = outParams[RETURN_VALUE].ToString();
