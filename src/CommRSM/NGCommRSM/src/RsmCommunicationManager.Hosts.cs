@@ -34,20 +34,20 @@ namespace NGCommRSM
 				scannerCollection = ScannerCollection.Instance();
 				scnrMgmtObjects = ScnrMgmtObjectCollection.Instance();
 
-				Thread discoveryEventQueue = new Thread(DispatchDiscoveryEvents);
-                discoveryEventQueue.Name = "Discovery event dispath thread";
-                discoveryEventQueue.IsBackground = true;
-                discoveryEventQueue.Start();
+				Thread discoveryDispatchThread = new Thread(DispatchDiscoveryEvents);
+                discoveryDispatchThread.Name = "Discovery event dispath thread";
+                discoveryDispatchThread.IsBackground = true;
+                discoveryDispatchThread.Start();
 
-				Thread updateEventQueue = new Thread(DispatchFirmwareUpdateProgressEvents);
-                updateEventQueue.Name = "Firmware update event dispatch thread";
-                updateEventQueue.IsBackground = true;
-                updateEventQueue.Start();
+				Thread firmwareUpdateDispatchThread = new Thread(DispatchFirmwareUpdateProgressEvents);
+                firmwareUpdateDispatchThread.Name = "Firmware update event dispatch thread";
+                firmwareUpdateDispatchThread.IsBackground = true;
+                firmwareUpdateDispatchThread.Start();
 
-				Thread barcodeEventQueue = new Thread(DispatchBarcodeDataEvents);
-                barcodeEventQueue.Name = "Barcode data event dispatch thread";
-                barcodeEventQueue.IsBackground = true;
-                barcodeEventQueue.Start();
+				Thread barcodeDispatchThread = new Thread(DispatchBarcodeDataEvents);
+                barcodeDispatchThread.Name = "Barcode data event dispatch thread";
+                barcodeDispatchThread.IsBackground = true;
+                barcodeDispatchThread.Start();
 
 				FindHostAddresses();
 
@@ -465,8 +465,8 @@ namespace NGCommRSM
         }        
 		private static bool ConnectHost(AsyncCallState callState)
 		{
-			bool connectHost = true;
-			return ConnectHost(callState, connectHost);
+			bool fireProgressEvent = true;
+			return ConnectHost(callState, fireProgressEvent);
 		}
 		private static bool ConnectHost(AsyncCallState callState, bool fireProgressEvent)
 		{

@@ -407,44 +407,44 @@ namespace NGCommRSM
         internal void CoreScannerPnPEventOccurred(Int16 eventType, ref string pnpData)
         {
             Log(4, string.Format("pnp event received:\n{0}", pnpData));
-            List<DiscoveryArgs> discoveryEventArg;
+            List<DiscoveryArgs> discoveryArgList;
 
-            if (CreateDiscoveryArgs(pnpData, eventType, out discoveryEventArg))
+            if (CreateDiscoveryArgs(pnpData, eventType, out discoveryArgList))
             {
                 List<IScanner> devs = new List<IScanner>();
-                if (discoveryEventArg != null)
+                if (discoveryArgList != null)
                 {
-                    foreach (DiscoveryArgs discoveryArg in discoveryEventArg)
+                    foreach (DiscoveryArgs discoveryArg in discoveryArgList)
                     {
                         if (discoveryArg.Status == DiscoveryStatusValues.DeviceFound)
                         {
                             foreach (IScanner scanner in discoveryArg.Scanners)
                             {
-                                Scanner sSc = (Scanner)scanner;
-                                if (sSc.ScannerType != SCANNER_HIDKB && sSc.ScannerType != SCANNER_IBMTT)
+                                Scanner foundScanner = (Scanner)scanner;
+                                if (foundScanner.ScannerType != SCANNER_HIDKB && foundScanner.ScannerType != SCANNER_IBMTT)
                                 {
-                                    if (sSc.BluetoothState != 2)
+                                    if (foundScanner.BluetoothState != 2)
                                     {
                                         string respXml = string.Empty;
-                                        string inXml = string.Format(ATTRIB_LIST_DEVICE_CLASS, sSc.Id);
+                                        string inXml = string.Format(ATTRIB_LIST_DEVICE_CLASS, foundScanner.Id);
                                         int status;
                                         this.InvokeCoreScannerExecCommand(OP_RSM_ATTR_GET, ref inXml, out respXml, out status, true);
                                         if ((status == 0) && respXml.ToLower().Contains("cordless"))
                                         {
                                             if (respXml.ToLower().Contains("base"))
                                             {
-                                                sSc.BluetoothState = 1;
-                                                inXml = string.Format("<inArgs><scannerID>{0}</scannerID></inArgs>", sSc.Id);
+                                                foundScanner.BluetoothState = 1;
+                                                inXml = string.Format("<inArgs><scannerID>{0}</scannerID></inArgs>", foundScanner.Id);
                                                 this.InvokeCoreScannerExecCommand(OP_GET_DEVICE_TOPOLOGY_EX, ref inXml, out respXml, out status, true);
                                             }
                                             else
                                             {
-                                                sSc.BluetoothState = 2;
+                                                foundScanner.BluetoothState = 2;
                                             }
                                         }
                                     }
                                     // prepare list of scanners to populate topology
-                                    devs.Add(sSc);
+                                    devs.Add(foundScanner);
                                 }
                             }
                         }
@@ -457,11 +457,11 @@ namespace NGCommRSM
                     this.PopulateTopology(ref devs);
                 }
 
-                if (discoveryEventArg != null)
+                if (discoveryArgList != null)
                 {
                     lock (discoveryEventQueueSync)
                     {
-                        foreach (DiscoveryArgs discoveryArg in discoveryEventArg)
+                        foreach (DiscoveryArgs discoveryArg in discoveryArgList)
                         {
                             // Start scanner switching if required
                             if (discoveryArg.Status == DiscoveryStatusValues.DeviceFound && coreScannerAutoSwitching)
@@ -631,7 +631,7 @@ namespace NGCommRSM
         {
             Log(4, string.Format("image event received:\n{0}", imageFormat.ToString()));
 
-            BarcodeDataArgs imageDataEventEventArg = null;
+            BarcodeDataArgs imageDataEventArg = null;
 
             if (eventType == IMAGE_COMPLETE)
             {
@@ -642,14 +642,14 @@ namespace NGCommRSM
                 MemoryStream imageData = new MemoryStream();
                 imageData.Write(imgBytes, 0, imgBytes.Length);
 
-                if (CreateBarcodeDataArgs(imageFormat, imageData, pScannerData, out imageDataEventEventArg))
+                if (CreateBarcodeDataArgs(imageFormat, imageData, pScannerData, out imageDataEventArg))
                 {
-                    if (imageDataEventEventArg != null)
+                    if (imageDataEventArg != null)
                     {
                         lock (barcodeDataEventQueueSync)
                         {
-                            barcodeDataEventQueue.Enqueue(imageDataEventEventArg);
-                            Log(4, string.Format("Enqued Image data for scanner model:{0}, serial:{1}", imageDataEventEventArg.Scanner.Model, imageDataEventEventArg.Scanner.SerialNumber));
+                            barcodeDataEventQueue.Enqueue(imageDataEventArg);
+                            Log(4, string.Format("Enqued Image data for scanner model:{0}, serial:{1}", imageDataEventArg.Scanner.Model, imageDataEventArg.Scanner.SerialNumber));
                             barcodeDataEventNotifier.Set();
                         }
                         Thread.Sleep(1);
@@ -792,10 +792,10 @@ namespace NGCommRSM
                         if (reader.ReadToFollowing(TAG_NAME_FU_SOFT_COMP))
                         {
                             tempVal = reader.ReadInnerXml();
-                            int i = -1;
+                            int componentIndex = -1;
                             if (!string.IsNullOrEmpty(tempVal))
                             {
-                                i = Int32.Parse(tempVal);
+                                componentIndex = Int32.Parse(tempVal);
                                 int progressValue = 0;
                                 if (reader.Name == TAG_NAME_FU_PROGRESS)
                                 {
@@ -803,14 +803,14 @@ namespace NGCommRSM
                                     if (!string.IsNullOrEmpty(tempVal))
                                     {
                                         progressValue = Int32.Parse(tempVal);
-                                        if (i == 0)
+                                        if (componentIndex == 0)
                                         {
                                             fwupState.DownloadedBlocks = progressValue;
                                         }
                                         else
                                         {
                                             int downloadCount = 0;
-                                            for (int j = 0; j < i; j++)
+                                            for (int j = 0; j < componentIndex; j++)
                                             {
                                                 downloadCount += fwupState.CompSizes[j];
                                             }
@@ -827,10 +827,10 @@ namespace NGCommRSM
                         if (reader.ReadToFollowing(TAG_NAME_FU_SOFT_COMP))
                         {
                             tempVal = reader.ReadInnerXml();
-                            int i = -1;
+                            int componentIndex = -1;
                             if (!string.IsNullOrEmpty(tempVal))
                             {
-                                i = Int32.Parse(tempVal);
+                                componentIndex = Int32.Parse(tempVal);
                                 int fwupSize = 0;
                                 if (reader.Name == TAG_NAME_FU_SIZE)
                                 {
@@ -838,7 +838,7 @@ namespace NGCommRSM
                                     if (!string.IsNullOrEmpty(tempVal))
                                     {
                                         fwupSize = Int32.Parse(tempVal);
-                                        fwupState.CompSizes[i] = fwupSize;
+                                        fwupState.CompSizes[componentIndex] = fwupSize;
                                         scanner.Properties[FWUP_STATUS] = FU_STATUS_DL_ENDED;
                                     }
                                 }
@@ -868,8 +868,8 @@ namespace NGCommRSM
                 tempVal = reader.ReadInnerXml();
                 if (!string.IsNullOrEmpty(tempVal))
                 {
-                    int i = Int32.Parse(tempVal);
-                    fwupState.Status = this.TranslateCoreScannerStatus(i, ref scanner);
+                    int statusCode = Int32.Parse(tempVal);
+                    fwupState.Status = this.TranslateCoreScannerStatus(statusCode, ref scanner);
                 }
             }
             catch (Exception ex)
@@ -886,7 +886,7 @@ namespace NGCommRSM
         /// Method to create discovery event data in RSM format
         /// </summary>
         /// <param name="pnpXml">Scanner information from driver in xml string format</param>
-        /// <param name="discoveryEventArg">Out DiscoveryArgs for rest of the service's device processing</param>
+        /// <param name="discoveryArgList">Out DiscoveryArgs for rest of the service's device processing</param>
         /// <returns>true or false</returns>
         internal bool CreateDiscoveryArgs(string pnpXml, Int16 eventType, out List<DiscoveryArgs> discoveryArgList)
         {

@@ -483,7 +483,7 @@ namespace NGCommRSM
 				response = ActivateNewFirmwareInLocalScanner(scanner);
 				return response;
 			}
-			string propertyName = START_NEW_FIRMWARE;
+			string methodName = START_NEW_FIRMWARE;
 			ManagedNode node;
 			ScannerResponse resp = new ScannerResponse(scanner);
 			if (managedNodes.GetNode(scanner.HostIpAddress, out node)) 
@@ -514,7 +514,7 @@ namespace NGCommRSM
 												
 						mgmtObject.Options = options;
 
-						ManagementBaseObject outParams = mgmtObject.InvokeMethod(propertyName, null, invokeOptions);
+						ManagementBaseObject outParams = mgmtObject.InvokeMethod(methodName, null, invokeOptions);
 						if (outParams != null)
 						{
 							string returnVal = outParams[RETURN_VALUE].ToString();
@@ -579,7 +579,7 @@ namespace NGCommRSM
 				response = RebootLocalScanner(scanner);
 				return response;
 			}
-			string propertyName;
+			string methodName;
 			ManagedNode node;
 			ScannerResponse resp = new ScannerResponse(scanner);
 			if (managedNodes.GetNode(scanner.HostIpAddress, out node)) 
@@ -615,7 +615,7 @@ namespace NGCommRSM
 						{
 							// RebootDevice() is not supported in this RSM driver. Let's call StartNewFirmware in case 
 							// the host and scanner have new RSM while the RSM driver is stable version 1.5
-							propertyName = START_NEW_FIRMWARE;
+							methodName = START_NEW_FIRMWARE;
 						}
 						else
 						{
@@ -624,21 +624,21 @@ namespace NGCommRSM
 							{
 								if (rsmVersion.ToString().Trim() == string.Empty)
 								{
-									propertyName = START_NEW_FIRMWARE;
+									methodName = START_NEW_FIRMWARE;
 								}
 								else
 								{
-									propertyName = REBOOT_DEVICE;
+									methodName = REBOOT_DEVICE;
 								}
 							}
 							else
 							{
 								// This should not execute the path because all RSM drivers > vesion 1.5 will have RSMVersion
-								propertyName = START_NEW_FIRMWARE;
+								methodName = START_NEW_FIRMWARE;
 							}
 						}
 
-						ManagementBaseObject outParams = mgmtObject.InvokeMethod(propertyName, null, invokeOptions);
+						ManagementBaseObject outParams = mgmtObject.InvokeMethod(methodName, null, invokeOptions);
 						if (outParams != null)
 						{
 							string returnVal = outParams[RETURN_VALUE].ToString();
@@ -821,7 +821,7 @@ namespace NGCommRSM
 			{
 				return ControlBeeperLedInLocalScanner(scnr,code);
 			}
-			string propertyName = CONTROL_BEEPER_LED;
+			string methodName = CONTROL_BEEPER_LED;
 			ManagedNode node;
 			ScannerResponse resp = new ScannerResponse(scnr);
 			if (managedNodes.GetNode(scnr.HostIpAddress,out node)) 
@@ -852,7 +852,7 @@ namespace NGCommRSM
 
 					if ((mgmtObject[SERIAL_NUM] != null) && (mgmtObject[SERIAL_NUM].ToString() == scnr.SerialNumber)) 
 					{
-						ManagementBaseObject methodParameters = mgmtObject.GetMethodParameters(propertyName);
+						ManagementBaseObject methodParameters = mgmtObject.GetMethodParameters(methodName);
 						if (methodParameters != null) 
 						{
 							methodParameters[BEEPER_LED_CODE] = code;
@@ -867,7 +867,7 @@ namespace NGCommRSM
 	
 							mgmtObject.Options = options;
 
-							ManagementBaseObject outParams = mgmtObject.InvokeMethod(propertyName, methodParameters, invokeOptions);					
+							ManagementBaseObject outParams = mgmtObject.InvokeMethod(methodName, methodParameters, invokeOptions);					
 							if (outParams != null)
 							{
 								string returnVal = outParams[RETURN_VALUE].ToString();
@@ -928,7 +928,7 @@ namespace NGCommRSM
 			{
 				return ControlBeeperLedInLocalScanner(scnr,codeList,delay);
 			}
-			string propertyName = CONTROL_BEEPER_LED;
+			string methodName = CONTROL_BEEPER_LED;
 			ManagedNode node;
 			ScannerResponse resp = new ScannerResponse(scnr);
 			if (managedNodes.GetNode(scnr.HostIpAddress,out node)) 
@@ -959,10 +959,10 @@ namespace NGCommRSM
 
 					if ((mgmtObject[SERIAL_NUM] != null) && (mgmtObject[SERIAL_NUM].ToString() == scnr.SerialNumber)) 
 					{
-						ManagementBaseObject methodParameters = mgmtObject.GetMethodParameters(propertyName);
+						ManagementBaseObject methodParameters = mgmtObject.GetMethodParameters(methodName);
 						if (methodParameters != null)
 						{
-							int ctr = codeList.Count;
+							int codeCount = codeList.Count;
 							int invokeCount = 0;
 
 							ManagementNamedValueCollection context = new ManagementNamedValueCollection();
@@ -979,9 +979,9 @@ namespace NGCommRSM
 							{
 								methodParameters[BEEPER_LED_CODE] = code;
 								
-								ManagementBaseObject outParams = mgmtObject.InvokeMethod(propertyName, methodParameters, invokeOptions);					
+								ManagementBaseObject outParams = mgmtObject.InvokeMethod(methodName, methodParameters, invokeOptions);					
 								invokeCount++;
-								if (invokeCount < ctr)
+								if (invokeCount < codeCount)
 								{
 									Thread.Sleep(delay);
 								}

@@ -979,9 +979,9 @@ namespace NGCommRSM
                             string XMLAttribute = outParams[ATTRIBUTE_VALUE_LIST].ToString();
                             if (XMLAttribute.Contains(START_TAG_VALUE))
                             {
-                                int Incr = XMLAttribute.IndexOf(START_TAG_VALUE) + START_TAG_VALUE.Length;
-                                int Decr = XMLAttribute.IndexOf(END_TAG_VALUE);
-                                ReturnValue = XMLAttribute.Substring(Incr, Decr - Incr);
+                                int valueStart = XMLAttribute.IndexOf(START_TAG_VALUE) + START_TAG_VALUE.Length;
+                                int valueEnd = XMLAttribute.IndexOf(END_TAG_VALUE);
+                                ReturnValue = XMLAttribute.Substring(valueStart, valueEnd - valueStart);
                                 ReturnValue = ReturnValue.Trim();
                             }
                         }
