@@ -502,8 +502,7 @@ namespace NGCommRSM
 					}
 					catch (Exception ex)
 					{
-						string connectionFailure = CONNECTION_FAILURE;
-						operationException = new Exception(connectionFailure, ex);
+						operationException = new Exception(CONNECTION_FAILURE, ex);
 						hostRegistered = false;
 						RsmCommunicationManager.Instance().Log(ex.Message);
                         RsmCommunicationManager.Instance().Log(ex.StackTrace);
@@ -538,8 +537,7 @@ namespace NGCommRSM
 							}
 							catch (Exception ex)
 							{
-								string eventSubscriptionFailure = EVENT_SUBSCRIPTION_FAILURE;
-								operationException = new Exception(eventSubscriptionFailure, ex);
+								operationException = new Exception(EVENT_SUBSCRIPTION_FAILURE, ex);
 								RsmCommunicationManager.Instance().Log(ex.Message);
                                 RsmCommunicationManager.Instance().Log(ex.StackTrace);
                             }
@@ -614,9 +612,8 @@ namespace NGCommRSM
 				}
 				catch (Exception ex)
 				{
-					string connectionFailure = CONNECTION_FAILURE;
 					hostRegistered = false;
-					RsmCommunicationManager.Instance().Log(connectionFailure);
+					RsmCommunicationManager.Instance().Log(CONNECTION_FAILURE);
 					RsmCommunicationManager.Instance().Log(ex.Message);
                     RsmCommunicationManager.Instance().Log(ex.StackTrace);
                 }
@@ -650,8 +647,7 @@ namespace NGCommRSM
 						}
 						catch (Exception ex)
 						{
-							string eventSubscriptionFailure = EVENT_SUBSCRIPTION_FAILURE;
-							RsmCommunicationManager.Instance().Log(eventSubscriptionFailure);
+							RsmCommunicationManager.Instance().Log(EVENT_SUBSCRIPTION_FAILURE);
 							RsmCommunicationManager.Instance().Log(ex.Message);
                             RsmCommunicationManager.Instance().Log(ex.StackTrace);
                         }

@@ -347,8 +347,7 @@ namespace NGCommRSM
 			IScanner scanner = attributeValues.Scanner;
 			if (directCoreScannerAccess && IsLocalScanner(scanner) && IsCoreScannerAvailable())
 			{
-				ScannerResponse response = SetLocalScannerAttributes(attributeValues, persist);
-				return response;
+				return SetLocalScannerAttributes(attributeValues, persist);
 			}
 			ScannerResponse resp = new ScannerResponse(scanner);
 			ManagedNode node;
@@ -477,11 +476,9 @@ namespace NGCommRSM
 
 		public IScannerResponse ActivateNewFirmware(IScanner scanner)
 		{
-			ScannerResponse response;
 			if (directCoreScannerAccess && IsLocalScanner(scanner) && IsCoreScannerAvailable())
 			{
-				response = ActivateNewFirmwareInLocalScanner(scanner);
-				return response;
+				return ActivateNewFirmwareInLocalScanner(scanner);
 			}
 			string methodName = START_NEW_FIRMWARE;
 			ManagedNode node;
@@ -556,11 +553,9 @@ namespace NGCommRSM
 
 		public IScannerResponse SetScannerDefaults(IScanner scanner, int defaultsType)
 		{
-			ScannerResponse response;
 			if (directCoreScannerAccess && IsLocalScanner(scanner) && IsCoreScannerAvailable())
 			{
-                response = SetScannerDefaultsLocalScanner(scanner, defaultsType);
-				return response;
+                return SetScannerDefaultsLocalScanner(scanner, defaultsType);
 			}
 
 			ScannerResponse resp = new ScannerResponse(scanner);
@@ -573,11 +568,9 @@ namespace NGCommRSM
 
 		public IScannerResponse RebootDevice(IScanner scanner)
 		{
-			ScannerResponse response;
 			if (directCoreScannerAccess && IsLocalScanner(scanner) && IsCoreScannerAvailable())
 			{
-				response = RebootLocalScanner(scanner);
-				return response;
+				return RebootLocalScanner(scanner);
 			}
 			string methodName;
 			ManagedNode node;
