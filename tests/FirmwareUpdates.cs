@@ -10,10 +10,11 @@ namespace NGCommRSM.Tests
     /// </summary>
     internal static class FirmwareUpdates
     {
-        /// <summary>A firmware file of the given number of blocks, named after the firmware</summary>
+        /// <summary>A firmware file of the given number of blocks, named after the firmware, in a folder with an ampersand</summary>
         public static string File(string firmware, int blocks)
         {
-            string path = Path.Combine(Path.GetTempPath(), firmware + ".DAT");
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Firmware & Tools")).FullName;
+            string path = Path.Combine(folder, firmware + ".DAT");
             System.IO.File.WriteAllBytes(path, new byte[blocks * 128]);
             return path;
         }

@@ -32,7 +32,7 @@ namespace NGCommRSM
             FirmwareUpdateState fwUpState = new FirmwareUpdateState(scanner, callState);
             FirmwareUpdateStateCollection.Instance().AddValue(scanner.Key, fwUpState);
 
-            string inXml = string.Format(UPDATE_FIRMWARE_INARG_TEMPL, scannerId, callState.FirmwareFilePath, fwMode);
+            string inXml = string.Format(UPDATE_FIRMWARE_INARG_TEMPL, scannerId, System.Security.SecurityElement.Escape(callState.FirmwareFilePath), fwMode);
             string outXml;
             int status;
 
