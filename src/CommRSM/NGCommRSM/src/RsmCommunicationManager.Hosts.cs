@@ -530,9 +530,9 @@ namespace NGCommRSM
 							try
 							{
 								discoveryEventWatcher.Start();
+								newManagedNode.DiscoveryEventWatcher = discoveryEventWatcher;
 								firmwareUpdateEventWatcher.Start();
 
-								newManagedNode.DiscoveryEventWatcher = discoveryEventWatcher;
 								newManagedNode.FirmwareUpdateEventWatcher = firmwareUpdateEventWatcher;
 							}
 							catch (Exception ex)
@@ -640,9 +640,9 @@ namespace NGCommRSM
 						try
 						{
 							discoveryEventWatcher.Start();
+							newManagedNode.DiscoveryEventWatcher = discoveryEventWatcher;
 							firmwareUpdateEventWatcher.Start();
 
-							newManagedNode.DiscoveryEventWatcher = discoveryEventWatcher;
 							newManagedNode.FirmwareUpdateEventWatcher = firmwareUpdateEventWatcher;
 						}
 						catch (Exception ex)
@@ -752,8 +752,8 @@ namespace NGCommRSM
 						ManagementEventWatcher discoveryEventWatcher = managedNode.DiscoveryEventWatcher;
 						ManagementEventWatcher firmwareUpdateEventWatcher = managedNode.FirmwareUpdateEventWatcher;
 
-						discoveryEventWatcher.Stop();
-						firmwareUpdateEventWatcher.Stop();
+						discoveryEventWatcher?.Stop();
+						firmwareUpdateEventWatcher?.Stop();
 					}
 				}
 				else
