@@ -819,6 +819,10 @@ namespace NGCommRSM
                                 error = new Exception(ERROR_SETTING_INPUT);
                             }
                         }
+                        else
+                        {
+                            error = new Exception(SCANNER_NOT_FOUND);
+                        }
                     }
                     catch (Exception e)
                     {

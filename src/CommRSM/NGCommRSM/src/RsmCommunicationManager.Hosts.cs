@@ -208,6 +208,7 @@ namespace NGCommRSM
             }
             catch (Exception)
             {
+                return ResponseStatusValues.CoreScannerGetScannersFailure;
             }
 
             this.coreScannerAutoSwitching = enable;

@@ -215,7 +215,7 @@ namespace NGCommRSM
         /// <summary>
         /// Method to send a list of beeper and LED codes to a local scanner, with a delay between them
         /// </summary>
-        /// <returns>Response of the last code</returns>
+        /// <returns>Response of the last code that failed, else of the first code</returns>
         internal ScannerResponse ControlBeeperLedInLocalScanner(IScanner scanner, List<int> codeList, TimeSpan delay)
         {
             ScannerResponse scannerResponse = new ScannerResponse(scanner);
@@ -225,7 +225,11 @@ namespace NGCommRSM
                 {
                     Thread.Sleep(delay);
                 }
-                scannerResponse = ControlBeeperLedInLocalScanner(scanner, codeList[i]);
+                ScannerResponse codeResponse = ControlBeeperLedInLocalScanner(scanner, codeList[i]);
+                if (i == 0 || codeResponse.Status != ResponseStatusValues.Success)
+                {
+                    scannerResponse = codeResponse;
+                }
             }
             return scannerResponse;
         }

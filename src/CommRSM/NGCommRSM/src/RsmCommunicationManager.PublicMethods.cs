@@ -983,7 +983,8 @@ namespace NGCommRSM
 									string returnVal = outParams[RETURN_VALUE].ToString();
 									if (returnVal.Equals(STATUS_SUCCESS))
 									{
-										resp.SetStatus(ResponseStatusValues.Success);
+										// a later code's success keeps an earlier code's failure
+										resp.SetStatus(invokeCount == 1 ? ResponseStatusValues.Success : resp.Status);
 									}
 									else
 									{

@@ -931,6 +931,10 @@ namespace NGCommRSM
                             return false;
                         }                        
                     }
+                    else
+                    {
+                        return false;
+                    }
                 }
                 catch (Exception e)
                 {
