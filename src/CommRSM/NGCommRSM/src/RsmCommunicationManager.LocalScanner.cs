@@ -531,7 +531,7 @@ namespace NGCommRSM
                                                     this.RebootDevice(scanner);
                                                     // now wait for pnp event which is expected after reboot.
                                                     switchingInProgressDictionary[scanner.Id] |= SWITCHING_REBOOT;
-                                                    return;
+                                                    continue;
                                                 }
                                             }
                                             switchingInProgressDictionary.Remove(scanner.Id);
@@ -1230,13 +1230,11 @@ namespace NGCommRSM
             int status;
 
             this.InvokeCoreScannerExecCommand(OP_GET_DEVICE_TOPOLOGY, ref inXml, out outXml, out status, true);
-            if (status != 0)
-            {
-                return;
-            }
-
             XmlDocument topology = new XmlDocument();
-            topology.LoadXml(outXml);
+            if (status == 0)
+            {
+                topology.LoadXml(outXml);
+            }
             foreach (IScanner scanner in scanners)
             {
                 Scanner scnr = (Scanner)scanner;

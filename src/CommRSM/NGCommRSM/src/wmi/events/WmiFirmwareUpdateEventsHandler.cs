@@ -90,6 +90,11 @@ namespace NGCommRSM
             RsmCommunicationManager.fwUpdateEventNotifier.Set();
           }
         }
+        else
+        {
+          // keep the state that discards the late events after this one
+          fwUpdateState.State = prevState;
+        }
       }
 
     }
