@@ -35,7 +35,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable<ManagementObject>
+    public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -53,9 +53,14 @@ namespace System.Management
         {
             return GetEnumerator();
         }
+
+        /// <summary>Nothing to release: the objects stand for the bench's scanners</summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex Wql = new Regex(
             @"^SELECT \* FROM (\w+)(?: WHERE (\w+) = '((?:[^'\\]|\\.)*)')?$", RegexOptions.IgnoreCase);
@@ -98,6 +103,11 @@ namespace System.Management
                 found = found.Where(o => Convert.ToString(o[match.Groups[2].Value]) == value).ToList();
             }
             return new ManagementObjectCollection(found);
+        }
+
+        /// <summary>Nothing to release: a query is answered from the bench</summary>
+        public void Dispose()
+        {
         }
     }
 }

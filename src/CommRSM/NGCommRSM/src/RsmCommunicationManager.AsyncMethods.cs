@@ -978,7 +978,10 @@ namespace NGCommRSM
                     builder.Append(","); 
                 }
             }
-            builder.Remove(builder.Length - 1, 1);
+            if (builder[builder.Length - 1] == ',')
+            {
+                builder.Remove(builder.Length - 1, 1);
+            }
             builder.Append(END_TAG_ATTRIB_LIST);
             return builder.ToString();
 

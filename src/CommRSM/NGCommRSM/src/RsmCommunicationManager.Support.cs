@@ -118,14 +118,15 @@ namespace NGCommRSM
                     // see if this scanner exists in the node
                     if (!node.Contains(scanner))
                     {
-                        ManagementObjectSearcher searcher = new ManagementObjectSearcher(node.MgmtScope,
+                        using ManagementObjectSearcher searcher = new ManagementObjectSearcher(node.MgmtScope,
                                                                                             new WqlObjectQuery(WMI_BARCODE_SCANNER_QUERY));
 
                         // declare a locally usable list to be returned
                         List<IScanner> scnrsDiscovered = new List<IScanner>();
                         try
                         {
-                            foreach (ManagementObject mo in searcher.Get())
+                            using ManagementObjectCollection scannerObjects = searcher.Get();
+                            foreach (ManagementObject mo in scannerObjects)
                             {
                                 // store the details of the scanners
                                 Scanner scnr = new Scanner(scanner.HostIpAddress, mo[SERIAL_NUM].ToString(), mo[MODEL_NUM].ToString());

@@ -33,7 +33,7 @@ namespace NGCommRSM
       this.configName = configName;
       this.key = CreateKey(model, serialNumber);
       this.dateOfFirstElectronicProgramming = dateOfFirstProgramming;
-      this.dateTimeStamp = System.DateTime.Now.ToString("yy-MM-dd hhmm", System.Globalization.CultureInfo.InvariantCulture);   
+      this.dateTimeStamp = System.DateTime.Now.ToString("yy-MM-dd HHmm", System.Globalization.CultureInfo.InvariantCulture);   
       this.isRSM2 = isRSM2;
       
     }

@@ -78,7 +78,10 @@ namespace NGCommRSM
       
     public bool GetScanner(int id, out Scanner scanner)
     {      
-        scanner = dictionary.Values.FirstOrDefault(s => s.Id == id);
+        lock (syncObject)
+        {
+            scanner = dictionary.Values.FirstOrDefault(s => s.Id == id);
+        }
         return (scanner != null);
     }
 
